@@ -46,9 +46,28 @@ namespace NordaFen.Controls
         private readonly TranslateTransform _thumbTranslate = new();
         private readonly TranslateTransform _glowTranslate = new();
 
+        static SeekBar()
+        {
+            ValueProperty.Changed.AddClassHandler<SeekBar>(OnValueChanged);
+            MinimumProperty.Changed.AddClassHandler<SeekBar>(OnRangeChanged);
+            MaximumProperty.Changed.AddClassHandler<SeekBar>(OnRangeChanged);
+        }
+
         public SeekBar()
         {
             InitializeComponent();
+            _trackFill = this.FindControl<Border>("TrackFill");
+            _thumb = this.FindControl<Ellipse>("Thumb");
+            _thumbGlow = this.FindControl<Ellipse>("ThumbGlow");
+            if (_thumb != null) _thumb.RenderTransform = _thumbTranslate;
+            if (_thumbGlow != null) _thumbGlow.RenderTransform = _glowTranslate;
+            PointerEntered += OnSeekPointerEntered;
+            PointerExited += OnSeekPointerExited;
+            PointerPressed += OnSeekPointerPressed;
+            PointerMoved += OnSeekPointerMoved;
+            PointerReleased += OnSeekPointerReleased;
+            PointerCaptureLost += OnSeekCaptureLost;
+            LayoutUpdated += OnLayoutChanged;
         }
 
         /// <summary>

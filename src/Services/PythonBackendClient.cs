@@ -212,6 +212,25 @@ namespace NordaFen.Services
             return (0, true);
         }
 
+        /// <summary>
+        /// Sends a licence key to the licence service (POST /license/activate). reachable is false
+        /// when the service could not be asked or gave no usable answer.
+        /// </summary>
+        public async Task<(bool activated, bool reachable)> ActivateLicenseAsync(string key)
+        {
+            try
+            {
+                var content = new FormUrlEncodedContent(new Dictionary<string, string> { ["key"] = key });
+                var response = await _httpClient.PostAsync("/license/activate", content);
+                response.EnsureSuccessStatusCode();
+                using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+                if (doc.RootElement.TryGetProperty("activated", out var a))
+                    return (a.GetBoolean(), true);
+            }
+            catch { }
+            return (false, false);
+        }
+
         public class TranscribeResponse
         {
             public List<SubtitleSegment> Segments { get; set; } = new();

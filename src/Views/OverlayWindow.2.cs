@@ -46,7 +46,7 @@ namespace NordaFen.Views
         private StackPanel BuildTranscriptionSection()
         {
             var section = new StackPanel { Spacing = 8 };
-            section.Bind(Visual.IsVisibleProperty, new Binding("IsTranscribing"));
+            section.Bind(Visual.IsVisibleProperty, new Binding("IsTranscriptionQueue"));
 
             var header = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
             header.Children.Add(CreateIconBadge("IconMicrophone", 22, 7, 0x1A5B7CFA, 10, 8));
@@ -55,7 +55,7 @@ namespace NordaFen.Views
             section.Children.Add(header);
 
             var status = CreateText(0xFF9CA3AF, 10.5);
-            status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+            status.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
             section.Children.Add(CreateFileRow(status));
 
             // Transcription progress has no value to bind, so this bar is always indeterminate,
@@ -80,7 +80,7 @@ namespace NordaFen.Views
             var button = new Button { Width = 24, Height = 24 };
             button.Classes.Add("ctrl-btn");
             ToolTip.SetTip(button, "Voir la file de transcription");
-            button.Bind(Button.CommandProperty, CreateWindowBinding("ShowTranscriptionQueueCommand"));
+            button.Bind(Button.CommandProperty, CreateWindowBinding("OpenTranscriptionQueuePanelCommand"));
             button.Content = CreateIcon("IconQueueList", 10);
             container.Children.Add(button);
 
@@ -95,7 +95,7 @@ namespace NordaFen.Views
                 Margin = new Thickness(0, -2, -2, 0),
                 IsHitTestVisible = false
             };
-            badge.Bind(Visual.IsVisibleProperty, CreateWindowBinding("HasPendingTranscriptions"));
+            badge.Bind(Visual.IsVisibleProperty, CreateWindowBinding("HasQueuedItems"));
 
             var count = new TextBlock
             {
@@ -104,7 +104,7 @@ namespace NordaFen.Views
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            count.Bind(TextBlock.TextProperty, CreateWindowBinding("PendingTranscriptionCount"));
+            count.Bind(TextBlock.TextProperty, CreateWindowBinding("QueueCountText"));
             badge.Child = count;
             container.Children.Add(badge);
             return container;
@@ -113,7 +113,7 @@ namespace NordaFen.Views
         private StackPanel BuildTranslationSection()
         {
             var section = new StackPanel { Spacing = 8 };
-            section.Bind(Visual.IsVisibleProperty, new Binding("IsTranslating"));
+            section.Bind(Visual.IsVisibleProperty, new Binding("IsTranslationQueue"));
 
             var header = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
             header.Children.Add(CreateIconBadge("IconGlobe", 22, 7, 0x1A5B7CFA, 10, 8));
@@ -127,7 +127,7 @@ namespace NordaFen.Views
             // Auto,*,Auto places the source tag left, the arrow centred in the remaining space,
             // and the target tag right.
             var languages = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
-            languages.Children.Add(CreateLanguageTag("SourceLanguage", 0x14FFFFFF, 0xFF9CA3AF, 0));
+            languages.Children.Add(CreateLanguageTag("LangueSourceCode", 0x14FFFFFF, 0xFF9CA3AF, 0));
 
             var arrow = new ContentControl
             {
@@ -140,7 +140,7 @@ namespace NordaFen.Views
             Grid.SetColumn(arrow, 1);
             languages.Children.Add(arrow);
 
-            languages.Children.Add(CreateLanguageTag("TargetLanguage", 0x1A5B7CFA, 0xFF93C5FD, 2));
+            languages.Children.Add(CreateLanguageTag("LangueCibleCode", 0x1A5B7CFA, 0xFF93C5FD, 2));
             section.Children.Add(languages);
 
             section.Children.Add(CreateProgressRow());
@@ -150,7 +150,7 @@ namespace NordaFen.Views
         private StackPanel BuildMessageSection()
         {
             var section = new StackPanel { Spacing = 6 };
-            section.Bind(Visual.IsVisibleProperty, new Binding("HasMessage"));
+            section.Bind(Visual.IsVisibleProperty, new Binding("IsSimpleMessage"));
 
             var message = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap };
             message.Bind(TextBlock.TextProperty, new Binding("Message"));
@@ -175,7 +175,7 @@ namespace NordaFen.Views
             Grid.SetColumn(texts, 1);
 
             var fileName = CreateText(0xFFF9FAFB, 12.5);
-            fileName.Bind(TextBlock.TextProperty, new Binding("FileName"));
+            fileName.Bind(TextBlock.TextProperty, new Binding("Title"));
             SetFont(fileName, "UIFontMedium");
             // Long file names are cut with an ellipsis on a single line so the card stays within
             // its 330 maximum width.
@@ -220,7 +220,7 @@ namespace NordaFen.Views
 
             var text = CreateText(0xFF9CA3AF, 10.5);
             Grid.SetColumn(text, 1);
-            text.Bind(TextBlock.TextProperty, new Binding("ProgressText"));
+            text.Bind(TextBlock.TextProperty, new Binding("ProgressPercentText"));
             SetFont(text, "UIFontSemiBold");
             text.Margin = new Thickness(8, 0, 0, 0);
             text.VerticalAlignment = VerticalAlignment.Center;
@@ -303,7 +303,7 @@ namespace NordaFen.Views
         /// </summary>
         private Binding CreateKindBinding(string converterKey)
         {
-            return new Binding("Kind") { Converter = this.FindResource(converterKey) as IValueConverter };
+            return new Binding("Type") { Converter = this.FindResource(converterKey) as IValueConverter };
         }
 
         /// <summary>

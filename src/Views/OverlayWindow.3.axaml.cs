@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -443,7 +445,7 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
         if (string.IsNullOrEmpty(key))
         {
             // Sans clé saisie, le bouton sert à relancer la vérification réseau.
-            if (SubscriptionGuard.IsLicensed || SubscriptionGuard.NetworkGuardReason.HasValue)
+            if (_currentVm == null || _currentVm.IsPro)
             {
                 CloseLicensePanel();
                 return;
@@ -453,18 +455,18 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
             SetButtonLoading(validateBtn!, true, "");
             // The cached network result is cleared first so EnsureLicensedAsync really asks the
             // server again instead of returning the last answer.
-            SubscriptionGuard.ResetNetworkCheck();
-            bool ok = await SubscriptionGuard.EnsureLicensedAsync();
+            bool ok = (await _currentVm.RecheckLicenseNowAsync()).IsPro;
             SetButtonLoading(validateBtn!, false, "Valider");
             if (ok)
                 CloseLicensePanel();
             else
-                PopulateActivationPanelCurrentState();
+                PopulateActivationPanel(_currentVm.GetCurrentLicenseStatus());
             return;
         }
 
         SetButtonLoading(validateBtn!, true, "");
-        bool success = await SubscriptionGuard.ActivateKeyAsync(key);
+        if (_currentVm == null) return;
+        var (success, activationError) = await _currentVm.ActivateLicenseAsync(key);
         SetButtonLoading(validateBtn!, false, "Valider");
 
         if (success)
@@ -475,15 +477,9 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
 
         if (actionErrorText != null)
         {
-            // The failure reason is read from SubscriptionGuard after the activation call; the two
-            // known reasons get specific text and any other outcome, including no reason, gets the
-            // generic invalid-key text.
-            var reason = SubscriptionGuard.NetworkGuardReason;
-            actionErrorText.Text = reason == ValidationFailureReason.ReceiptAlreadyUsed
-                ? "Cette licence est déjà activée sur un autre appareil. Contactez le support si vous avez fait une erreur."
-                : reason == ValidationFailureReason.NetworkError
-                    ? "Impossible de joindre le serveur pour vérifier. Vérifiez votre connexion puis réessayez."
-                    : "Clé invalide ou expirée. Vérifiez la saisie et réessayez.";
+            // The failure reason comes back with the activation result, already worded for the
+            // user (invalid key, unreachable server or empty field).
+            actionErrorText.Text = activationError;
             actionErrorText.IsVisible = true;
         }
     }

@@ -29,62 +29,6 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
     private static readonly string[] SupportedPlaylistExtensions =
         { ".mp4", ".avi", ".mkv", ".mov", ".wmv" };
 
-    public OverlayWindow()
-    {
-        InitializeComponent();
-        Focusable = true;
-        Loaded += (_, _) => Focus();
-        DataContextChanged += (_, _) =>
-        {
-            if (DataContext is MainWindowViewModel vm)
-                ObservePlaylistChanges(vm);
-        };
-        this.Closing += (_, _) =>
-        {
-            // The close is mirrored to the owner window; the shared flag stops the two windows
-            // from closing each other in a loop.
-            if (OverlayWindowSync.IsClosing)
-                return;
-
-            OverlayWindowSync.NotifyClosing();
-            if (Owner is MainWindow mw)
-                mw.Close();
-        };
-
-        _shortcutHudTimer = new DispatcherTimer
-        {
-            Interval = TimeSpan.FromSeconds(SHORTCUT_HUD_SECONDS)
-        };
-        // The timer is single-shot: it stops itself and hides the shortcut HUD after the set
-        // delay.
-        _shortcutHudTimer.Tick += (_, _) =>
-        {
-            _shortcutHudTimer.Stop();
-            HideShortcutHud();
-        };
-
-        Loaded += (_, _) =>
-        {
-            var wordTooltip = this.FindControl<Border>("WordTooltip");
-            var phraseTooltip = this.FindControl<Border>("PhraseTooltip");
-
-            if (wordTooltip is not null)
-                wordTooltip.PropertyChanged += OnTooltipPropertyChanged;
-            if (phraseTooltip is not null)
-                phraseTooltip.PropertyChanged += OnTooltipPropertyChanged;
-
-            // Margins depend on the window size, so they are set once on load and again on every
-            // resize.
-            AdjustSubtitleZoneMargin();
-            AdjustNotificationContainerPosition();
-        };
-
-        SizeChanged += (_, _) =>
-        {
-            AdjustSubtitleZoneMargin();
-            AdjustNotificationContainerPosition();
-        };
-    }
     private void OnPlaylistSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
         // Selection changes made by code set this flag so they do not start playback again.
@@ -102,6 +46,92 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
             return;
 
         vm.PlaylistVm.SelectMedia(idx);
+    }
+
+    private MainWindowViewModel? _observedPlaylistVm;
+
+    /// <summary>
+    /// Keeps the playlist list box following the playlist's own changes (a reorder from elsewhere
+    /// slides the rows, the current item stays selected). Subscribes once per view model.
+    /// </summary>
+    private void ObservePlaylistChanges(MainWindowViewModel vm)
+    {
+        if (ReferenceEquals(_observedPlaylistVm, vm)) return;
+        _observedPlaylistVm = vm;
+        vm.PlaylistVm.Items.CollectionChanged += (_, e) =>
+        {
+            if (!ReferenceEquals(_currentVm, vm)) return;
+            var listBox = this.FindControl<ListBox>("PlaylistListBox");
+            if (listBox is null) return;
+            // A drag animates its own moves (MoveWithFlipAnimation). Other moves are animated from
+            // the rows' positions before this change, which layout has not updated yet.
+            if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Move && _reorderItem is null)
+            {
+                var oldPositions = new Dictionary<Control, double>();
+                foreach (var c in listBox.GetRealizedContainers())
+                    oldPositions[c] = c.Bounds.Y;
+                AnimateListReorder(listBox, oldPositions);
+            }
+            Dispatcher.UIThread.Post(ScrollToCurrentItem, DispatcherPriority.Background);
+        };
+    }
+
+    private void OnPlaylistDragHandlePointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) return;
+        if (_currentVm is null || sender is not Control handle) return;
+        var listBox = this.FindControl<ListBox>("PlaylistListBox");
+        var container = handle.FindAncestorOfType<ListBoxItem>();
+        if (listBox is null || container?.DataContext is not MediaItem mediaItem) return;
+
+        _reorderItem = container;
+        _reorderMediaItem = mediaItem;
+        _reorderStartIndex = _currentVm.PlaylistVm.Items.IndexOf(mediaItem);
+        _reorderCurrentIndex = _reorderStartIndex;
+        _reorderStartPointerY = e.GetPosition(this).Y;
+        _reorderItemHeight = container.Bounds.Height;
+        _reorderStartArrangeY = container.Bounds.Y;
+        container.Classes.Add("dragging");
+        container.ZIndex = 100;
+
+        // The list box holds the pointer for the whole drag, so moves keep arriving even when
+        // the dragged row's container changes.
+        listBox.PointerMoved += OnPlaylistDragHandlePointerMoved;
+        listBox.PointerReleased += OnPlaylistDragHandlePointerReleased;
+        listBox.PointerCaptureLost += OnPlaylistDragCaptureLost;
+        e.Pointer.Capture(listBox);
+        // Handled so the press neither selects (and plays) the row nor starts anything else.
+        e.Handled = true;
+    }
+
+    private void OnPlaylistDragHandlePointerReleased(object? sender, PointerReleasedEventArgs e)
+    {
+        e.Pointer.Capture(null);
+        EndPlaylistDrag();
+        e.Handled = true;
+    }
+
+    private void OnPlaylistDragCaptureLost(object? sender, PointerCaptureLostEventArgs e) => EndPlaylistDrag();
+
+    private void EndPlaylistDrag()
+    {
+        var listBox = this.FindControl<ListBox>("PlaylistListBox");
+        if (listBox is not null)
+        {
+            listBox.PointerMoved -= OnPlaylistDragHandlePointerMoved;
+            listBox.PointerReleased -= OnPlaylistDragHandlePointerReleased;
+            listBox.PointerCaptureLost -= OnPlaylistDragCaptureLost;
+        }
+        if (_reorderItem is not null)
+        {
+            _reorderItem.Classes.Remove("dragging");
+            _reorderItem.ZIndex = 0;
+            _reorderItem.RenderTransform = null;
+        }
+        _reorderItem = null;
+        _reorderMediaItem = null;
+        _reorderStartIndex = -1;
+        _reorderCurrentIndex = -1;
     }
 
     private void OnPlaylistDragHandlePointerMoved(object? sender, PointerEventArgs e)

@@ -9,7 +9,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.VisualTree;
-using NordaFen.Helper;
 using NordaFen.Models;
 using NordaFen.ViewModels;
 

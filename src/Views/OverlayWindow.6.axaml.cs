@@ -23,8 +23,9 @@ namespace NordaFen.Views
         static OverlayWindow()
         {
             // Registered once in the static constructor, so every OverlayWindow instance gets
-            // OnClientSizeChanged for each ClientSize change without subscribing per instance.
-            ClientSizeProperty.Changed.AddClassHandler<OverlayWindow>((w, a) => w.OnClientSizeChanged());
+            // OnClientSizeChanged for each ClientSize change without subscribing per instance. The
+            // base constructor already sets ClientSize, before the view (and its names) exists.
+            ClientSizeProperty.Changed.AddClassHandler<OverlayWindow>((w, a) => { if (w.IsInitialized) w.OnClientSizeChanged(); });
         }
 
         // ═══════════════════════════════════════════════════════════════════
@@ -60,6 +61,12 @@ namespace NordaFen.Views
             resources["JetBrainsMonoBold"] = new FontFamily("avares://NordaFen/Assets/Fonts/JetBrains_Mono/static/JetBrainsMono-Bold.ttf#JetBrains Mono");
 
             resources["OverlayToggleSwitchTheme"] = CreateToggleSwitchTheme();
+
+            // Item templates of the view's lists, built by the builder methods.
+            resources["NotificationTemplate"] = new FuncDataTemplate<NotificationItem>((_, _) => BuildNotificationCard());
+            resources["WordTemplate"] = new FuncDataTemplate<WordViewModel>((_, _) => CreateWordView());
+            resources["PlaylistItemTemplate"] = new FuncDataTemplate<MediaItem>((_, _) => BuildPlaylistItemCard());
+            resources["AboutCreditTemplate"] = new FuncDataTemplate<CreditEntry>((_, _) => BuildAboutCreditEntry());
 
             return resources;
         }
@@ -103,6 +110,41 @@ namespace NordaFen.Views
             theme.Children.Add(disabledKnob);
 
             return theme;
+        }
+
+        /// <summary>
+        /// The switch's look: a rounded track (PART_SwitchKnobBounds) holding the knob
+        /// (KnobVisual), which the theme's :checked style moves to the right.
+        /// </summary>
+        private static Control BuildToggleSwitchTemplate(ToggleSwitch toggle, INameScope scope)
+        {
+            var knob = new Border
+            {
+                Name = "KnobVisual",
+                Width = 14,
+                Height = 14,
+                CornerRadius = new CornerRadius(7),
+                Background = new ImmutableSolidColorBrush(0xFF9CA3AF),
+                HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                Margin = new Thickness(3, 0, 0, 0)
+            }.RegisterInNameScope(scope);
+            // ToggleSwitch itself requires its two knob panels; the knob moves inside them.
+            var movingKnobs = new Panel { Name = "PART_MovingKnobs", Children = { knob } }.RegisterInNameScope(scope);
+            var switchKnob = new Panel { Name = "PART_SwitchKnob", Children = { movingKnobs } }.RegisterInNameScope(scope);
+
+            return new Border
+            {
+                Name = "PART_SwitchKnobBounds",
+                Width = 40,
+                Height = 20,
+                CornerRadius = new CornerRadius(10),
+                Background = new ImmutableSolidColorBrush(0x26FFFFFF),
+                BorderBrush = new ImmutableSolidColorBrush(0x30FFFFFF),
+                BorderThickness = new Thickness(1),
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                Child = switchKnob
+            }.RegisterInNameScope(scope);
         }
 
         // ═══════════════════════════════════════════════════════════════════
@@ -175,7 +217,7 @@ namespace NordaFen.Views
                     _currentVm.AddNotification(
                         "Connexion rétablie — votre abonnement est de nouveau actif.",
                         NotificationType.Success,
-                        duration: TimeSpan.FromSeconds(4));
+                        autoHide: TimeSpan.FromSeconds(4));
                     CloseLicensePanel();
                 }
                 else
@@ -216,7 +258,7 @@ namespace NordaFen.Views
                 _currentVm.AddNotification(
                     "Licence activée — merci pour votre confiance !",
                     NotificationType.Success,
-                    duration: TimeSpan.FromSeconds(4));
+                    autoHide: TimeSpan.FromSeconds(4));
                 CloseLicensePanel();
             }
             else if (errorText != null)

@@ -56,13 +56,13 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
         button.Classes.Add("word-btn");
         // The class toggles with the window's DataContext.IsClickMode, found through the ancestor
         // Window rather than the word's own DataContext.
-        button.BindClass("click-mode", new Binding("DataContext.IsClickMode")
+        button.BindClass("click-mode", new Binding("DataContext.IsClickTranslationEnabled")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) },
         }, null);
         // IsEnabled comes from the element named "Root", resolved in this window's name scope,
         // because the button is built in code and has no XAML scope of its own.
-        button.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.IsWordClickEnabled")
+        button.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.IsClickTranslationEnabled")
         {
             ElementName = "Root",
             NameScope = new WeakReference<INameScope?>(Avalonia.Controls.NameScope.GetNameScope(this)),

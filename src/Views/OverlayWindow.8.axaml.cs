@@ -86,7 +86,7 @@ namespace NordaFen.Views
                 Height = 24,
                 CornerRadius = new CornerRadius(6),
                 Cursor = new Cursor(StandardCursorType.Hand),
-                [!Button.CommandProperty] = new Binding("DataContext.DataContext.RemovePlaylistItemCommand")
+                [!Button.CommandProperty] = new Binding("DataContext.PlaylistVm.RemovePlaylistItemCommand")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox) }
                 },
@@ -131,7 +131,7 @@ namespace NordaFen.Views
 
             var firstLine = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("AboutCreditFirstLine"),
+                [!TextBlock.TextProperty] = new Binding("Name"),
                 Foreground = new ImmutableSolidColorBrush(Color.Parse("#FFF9FAFB")),
                 FontSize = 12.5,
                 TextWrapping = TextWrapping.Wrap,
@@ -147,7 +147,7 @@ namespace NordaFen.Views
 
             lines.Children.Add(new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("AboutCreditSecondLine"),
+                [!TextBlock.TextProperty] = new Binding("LicenseName"),
                 Foreground = new ImmutableSolidColorBrush(Color.Parse("#FF9CA3AF")),
                 FontSize = 11.5,
                 TextWrapping = TextWrapping.Wrap,
@@ -156,7 +156,7 @@ namespace NordaFen.Views
 
             lines.Children.Add(new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("AboutCreditThirdLine"),
+                [!TextBlock.TextProperty] = new Binding("SourceUrl"),
                 Foreground = new ImmutableSolidColorBrush(Color.Parse("#FF6B7280")),
                 FontSize = 11,
                 FontStyle = FontStyle.Italic,

@@ -6,7 +6,6 @@ using Avalonia.Platform;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using NordaFen.Controls;
-using NordaFen.Helpers;
 using System;
 using System.ComponentModel;
 using System.Linq;
@@ -35,6 +34,11 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
 
     private NordaFen.Views.OverlayWindow.OpenTooltip _openTooltip;
 
+    /// <summary>Which translation tooltip is open, so a late translation result is not shown in a closed one.</summary>
+    private enum OpenTooltip { None, Word, Phrase }
+
+    private const double SHORTCUT_HUD_SECONDS = 0.9;
+
     private bool _updatingSelectionFromCode;
 
     private bool _isMouseOverControls = false;
@@ -57,12 +61,15 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
     private bool _licensePanelIsRetryMode = false;
     private bool _isFullscreenActive = false;
     private WindowState _preFullscreenState = WindowState.Normal;
-    private readonly ObservableCollection<CreditEntry> _aboutCredits = new();
     private bool _aboutPanelPopulated = false;
 
     public OverlayWindow()
     {
         InitializeComponent();
+        // Tunnel, so a locked toggle's press is seen (and refused) before the switch takes it.
+        this.FindControl<ToggleSwitch>("SubtitleToggle")?.AddHandler(PointerPressedEvent, OnSubtitleTogglePointerPressed, RoutingStrategies.Tunnel);
+        Focusable = true;
+        Loaded += (_, _) => Focus();
         Closing += (s, e) =>
         {
             // The shared closing flag stops the owner and overlay from closing each other in a
@@ -82,7 +89,7 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
 
         _shortcutHudTimer = new DispatcherTimer
         {
-            Interval = TimeSpan.FromMilliseconds(900)
+            Interval = TimeSpan.FromSeconds(SHORTCUT_HUD_SECONDS)
         };
         _shortcutHudTimer.Tick += (s, e) =>
         {
@@ -90,11 +97,12 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
             HideShortcutHud();
         };
 
-        // ClientSize changes are routed to this instance so layout-dependent positions are
-        // recomputed whenever the window is resized.
-        ClientSizeProperty.Changed.AddClassHandler<OverlayWindow>((w, _) => w.OnClientSizeChanged());
-
         DataContextChanged += OnDataContextChanged;
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is MainWindowViewModel vm)
+                ObservePlaylistChanges(vm);
+        };
 
         // Tunnel routing lets the window see key presses before focused child controls can handle
         // and swallow them.
@@ -137,19 +145,14 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
             };
         }
 
-        // Subscribes to flyout events via their Trigger button
-        Dispatcher.UIThread.Post(() =>
+        SizeChanged += (_, _) =>
         {
-            foreach (var btn in this.GetVisualDescendants().OfType<Button>())
-            {
-                var flyout = btn.Flyout;
-                if (flyout != null)
-                {
-                    flyout.Opened += OnAnyFlyoutOpened;
-                    flyout.Closed += OnAnyFlyoutClosed;
-                }
-            }
-        }, DispatcherPriority.Loaded);
+            AdjustSubtitleZoneMargin();
+            AdjustNotificationContainerPosition();
+        };
+
+        // Subscribes to flyout events via their Trigger button
+        Dispatcher.UIThread.Post(GetDecorationFlyouts, DispatcherPriority.Loaded);
     }
 
     private void OnAnyFlyoutOpened(object? sender, EventArgs e)
