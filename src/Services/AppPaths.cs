@@ -13,7 +13,7 @@ namespace NordaFen.Services
         {
             get
             {
-                var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NordaFen");
+                var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "NordaFen");
                 Directory.CreateDirectory(folder);
                 return Path.Combine(folder, "preferences.json");
             }

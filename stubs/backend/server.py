@@ -100,6 +100,17 @@ class Handler(BaseHTTPRequestHandler):
 
     # ---- requests ------------------------------------------------------------------------
     def body(self):
+        if "chunked" in (self.headers.get("Transfer-Encoding") or "").lower():
+            # The client streams JSON bodies without a length.
+            data = b""
+            while True:
+                size = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
+                if size == 0:
+                    while self.rfile.readline() not in (b"\r\n", b"\n", b""):
+                        pass
+                    return data
+                data += self.rfile.read(size)
+                self.rfile.readline()
         length = int(self.headers.get("Content-Length") or 0)
         return self.rfile.read(length) if length else b""
 
