@@ -36,7 +36,8 @@ namespace NordaFen.Tests
             Player.Stop();
             Window?.Close();
             Vm.Dispose();
-            Player.Dispose();
+            // The player is stopped but not disposed: LibVLC callbacks already posted to the UI
+            // thread still touch it while later tests run.
         }
     }
 }
