@@ -2258,7 +2258,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
             _ = CheckLanguageThenTranslateAsync(_playlistVm.CurrentItem?.ActiveSubtitleTrack?.Track, ForceDisableClickTranslation);
             AddNotification("Traduction au clic activée — cliquez sur un mot pour le traduire.", NotificationType.Success, TimeSpan.FromSeconds(3));
         }
-        getSubtitle();
+        getSubtitle(true);
     }
 
     public bool IsContinuousTranslationEnabled
@@ -2290,7 +2290,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
             _ = CheckLanguageThenTranslateAsync(_playlistVm.CurrentItem?.ActiveSubtitleTrack?.Track, ForceDisableContinuousTranslation);
             AddNotification("Traduction continue activée — les sous-titres sont traduits automatiquement.", NotificationType.Success, TimeSpan.FromSeconds(3));
         }
-        getSubtitle();
+        getSubtitle(true);
     }
 
     public bool IsDoubleSubtitleEnabled
@@ -2322,7 +2322,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
             _ = CheckLanguageThenTranslateAsync(_playlistVm.CurrentItem?.ActiveSubtitleTrack?.Track, ForceDisableDoubleSubtitle);
             AddNotification("Double sous-titrage activé — original et traduction affichés ensemble.", NotificationType.Success, TimeSpan.FromSeconds(3));
         }
-        getSubtitle();
+        getSubtitle(true);
     }
 
     /// <summary>

@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Headless.XUnit;
+using NordaFen.ViewModels;
+using Xunit;
+
+namespace NordaFen.Tests
+{
+    /// <summary>Translation modes and languages through the view model, with the stand-in translating.</summary>
+    public class TranslationJobTests
+    {
+        private static async Task<AppHarness> WithSubtitles(string srt)
+        {
+            var app = new AppHarness();
+            await app.ShowAsync();
+            app.Vm.OpenAndPlay(TestMedia.Video(6));
+            await TestMedia.Until(() => app.Vm.IsPlaying && !app.Vm.IsCheckingInternalTracks);
+            var file = TestMedia.NewPath(".srt");
+            File.WriteAllText(file, srt);
+            app.Vm.LoadSubtitleFromFile(file);
+            return app;
+        }
+
+        private static string Shown(MainWindowViewModel vm) => string.Join(" ", vm.Words.Select(w => w.SurfaceForm));
+
+        [AvaloniaFact]
+        public async Task Modes_exclude_each_other_and_show_the_translation()
+        {
+            using var app = await WithSubtitles("1\n00:00:00,000 --> 00:00:05,000\nThe cat\n");
+            app.Vm.SelectedLangueCible = app.Vm.LanguesDisponibles.First(l => l.Code == "es");
+
+            app.Vm.IsContinuousTranslationEnabled = true;
+            await TestMedia.Until(() => Shown(app.Vm) == "El gato");
+            Assert.Equal("The", app.Vm.Words[0].OriginalText);
+
+            app.Vm.IsDoubleSubtitleEnabled = true;
+            Assert.False(app.Vm.IsContinuousTranslationEnabled);
+            await TestMedia.Until(() => Shown(app.Vm) == "The cat");
+            Assert.Equal("El gato", app.Vm.CurrentPhraseTranslation);
+
+            app.Vm.IsClickTranslationEnabled = true;
+            Assert.False(app.Vm.IsDoubleSubtitleEnabled);
+            Assert.Equal("Gato", await app.Vm.TranslateWordAsync("Cat"));
+            app.Vm.OnWordOrPhraseClicked();
+            await TestMedia.Until(() => !app.Vm.IsPlaying);
+            Assert.True(app.Vm.IsPausedByWordClick);
+            app.Vm.ShowPhraseTranslation();
+            Assert.Equal("El gato", app.Vm.TranslationDisplay);
+            app.Vm.ResumeFromWordPause();
+            await TestMedia.Until(() => app.Vm.IsPlaying);
+
+            app.Vm.OpenAndPlay(TestMedia.Video(3));
+            Assert.False(app.Vm.IsTranslationActive);
+            Assert.Contains(app.Vm.Notifications, n => n.Message.StartsWith("Les options de traduction ont été réinitialisées"));
+        }
+
+        [AvaloniaFact]
+        public async Task Source_language_changes_targets_and_follows_the_track_language()
+        {
+            using var app = await WithSubtitles(
+                "1\n00:00:00,000 --> 00:00:05,000\nBonjour à tous, je suis très content de vous voir aujourd'hui dans cette belle ville.\n");
+            var item = app.Vm.SelectedSubtitleTrack!.Track.Items[0];
+            await TestMedia.Until(() => app.Vm.LangueSource == "fr");
+            Assert.Contains(app.Vm.Notifications, n => n.Message == "Langue source ajustée automatiquement : Français.");
+            Assert.Equal(new[] { "en", "es" }, app.Vm.LanguesDisponibles.Select(l => l.Code));
+            Assert.Equal("en", app.Vm.LangueCible);
+
+            item.Traductions["en"] = "stale";
+            app.Vm.SelectedLangueSource = app.Vm.LanguesSource.First(l => l.Code == "ja");
+            Assert.Empty(item.Traductions);
+            Assert.Equal(new[] { "fr", "en", "es" }, app.Vm.LanguesDisponibles.Select(l => l.Code));
+        }
+
+        [AvaloniaFact]
+        public async Task Dubbing_hides_subtitles_ducks_the_film_and_is_refused_for_portuguese()
+        {
+            using var app = await WithSubtitles("1\n00:00:00,000 --> 00:00:05,000\nThe cat\n");
+            await TestMedia.Until(() => app.Vm.IsBackendReady, 20000);
+
+            app.Vm.SelectedLangueCible = app.Vm.LanguesDisponibles.First(l => l.Code == "pt");
+            app.Vm.IsAudioTranslationEnabled = true;
+            Assert.False(app.Vm.IsAudioTranslationEnabled);
+            Assert.Contains(app.Vm.Notifications, n => n.Message.StartsWith("Doublage indisponible"));
+
+            app.Vm.SelectedLangueCible = app.Vm.LanguesDisponibles.First(l => l.Code == "es");
+            app.Vm.IsAudioTranslationEnabled = true;
+            Assert.True(app.Vm.IsAudioTranslationEnabled);
+            Assert.False(app.Vm.IsSubtitleVisible);
+            Assert.Equal(50, ((LibVLCSharp.Shared.MediaPlayer)app.Vm.Player!).Volume);
+            await TestMedia.Until(() => !app.Vm.IsAudioTranslationBuilding, 20000);
+
+            app.Vm.IsAudioTranslationEnabled = false;
+            Assert.True(app.Vm.IsSubtitleVisible);
+            Assert.Equal(100, app.Vm.Player!.Volume);
+        }
+    }
+}
