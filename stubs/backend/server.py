@@ -200,15 +200,20 @@ class Handler(BaseHTTPRequestHandler):
                 _transcribe_jobs.pop(job_id, None)
             shutil.rmtree(work, ignore_errors=True)
 
-    def transcribe_cancel(self):
+    def cancel(self, jobs):
+        """Marks the form's job cancelled (and stops its running program); answers whether it ran."""
         job_id = self.form().get("job_id", "")
         with _jobs_lock:
-            job = _transcribe_jobs.get(job_id)
+            job = jobs.get(job_id)
             if job is not None:
                 job["cancelled"] = True
-                if job["process"] is not None and job["process"].poll() is None:
-                    job["process"].kill()
+                process = job.get("process")
+                if process is not None and process.poll() is None:
+                    process.kill()
         self.send_json({"cancelled": job is not None})
+
+    def transcribe_cancel(self):
+        self.cancel(_transcribe_jobs)
 
     # ---- translation ---------------------------------------------------------------------
     def translate_one(self):
@@ -233,12 +238,7 @@ class Handler(BaseHTTPRequestHandler):
                 _batch_jobs.pop(job_id, None)
 
     def translate_batch_cancel(self):
-        job_id = self.form().get("job_id", "")
-        with _jobs_lock:
-            job = _batch_jobs.get(job_id)
-            if job is not None:
-                job["cancelled"] = True
-        self.send_json({"cancelled": job is not None})
+        self.cancel(_batch_jobs)
 
     # ---- embedded subtitles --------------------------------------------------------------
     def subtitle_tracks(self):
