@@ -1,9 +1,9 @@
 #!/usr/bin/env bash
 # Installs the Debian packages that the program, its tests and the helper-service stand-in use,
-# when they are missing: libvlc (playback), ffmpeg, pocketsphinx (+ en-us model), apertium (+ pairs),
+# when they are missing: libvlc with its video outputs (playback), ffmpeg, pocketsphinx (+ en-us model), apertium (+ pairs),
 # espeak-ng, and Xvfb for a screen where none is set.
 set -euo pipefail
-pkgs=(libvlc-dev libvlc5 vlc-plugin-base ffmpeg espeak-ng pocketsphinx pocketsphinx-en-us
+pkgs=(libvlc-dev libvlc5 vlc-plugin-base vlc-plugin-video-output ffmpeg espeak-ng pocketsphinx pocketsphinx-en-us
       apertium apertium-eng-spa apertium-fr-es xvfb fonts-dejavu-core python3)
 missing=()
 for p in "${pkgs[@]}"; do

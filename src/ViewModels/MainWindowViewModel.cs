@@ -965,9 +965,11 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
     private void OnDurationChanged(TimeSpan span) => Duration = span;
     private void OnEndReached()
     {
+        var finished = _playlistVm.CurrentItem;
         _playlistVm.NextCommand.Execute(null);
 
-        if (_playlistVm.CurrentItem is not null)
+        // Linear mode stays on the last item: playback stops there instead of restarting it.
+        if (_playlistVm.CurrentItem is not null && !(_playlistVm.Mode == PlaybackMode.Linear && ReferenceEquals(_playlistVm.CurrentItem, finished)))
         {
             PlayCurrentMedia();
         }

@@ -46,9 +46,10 @@ namespace NordaFen.Tests
             Key(overlay, Avalonia.Input.Key.Space);
             await TestMedia.Until(() => !app.Vm.IsPlaying);
 
+            var before = app.Vm.Position;
             Key(overlay, Avalonia.Input.Key.Right);
-            Assert.Equal(5, app.Vm.Position.TotalSeconds, 1);
-            Assert.Equal("00:00:05", app.Vm.PositionText);
+            Assert.Equal(before + TimeSpan.FromSeconds(5), app.Vm.Position);
+            Assert.Equal((before + TimeSpan.FromSeconds(5)).ToString(@"hh\:mm\:ss"), app.Vm.PositionText);
 
             Key(overlay, Avalonia.Input.Key.Up);
             Assert.Equal("105%", app.Vm.VolumeText);
@@ -95,6 +96,21 @@ namespace NordaFen.Tests
             playlist.SelectMedia(2);
             Assert.Contains(app.Vm.Notifications, n => n.Type == NotificationType.Error && n.Message.Contains("absent"));
             Assert.Equal(a, app.Vm.MediaUrl);
+        }
+
+        [AvaloniaFact]
+        public async Task End_of_an_item_plays_the_next_and_linear_stops_after_the_last()
+        {
+            using var app = new AppHarness();
+            await app.ShowAsync();
+            var a = TestMedia.Video(1.5); var b = TestMedia.Video(1.5);
+            app.Vm.PlaylistVm.AddMedia(a);
+            app.Vm.PlaylistVm.AddMedia(b);
+            await TestMedia.Until(() => app.Vm.MediaUrl == b && app.Vm.IsPlaying);
+            await TestMedia.Until(() => !app.Vm.IsPlaying && app.Vm.Position.TotalSeconds > 1);
+            await Task.Delay(1500);
+            Assert.False(app.Vm.IsPlaying);
+            Assert.Equal(b, app.Vm.MediaUrl);
         }
 
         [AvaloniaFact]

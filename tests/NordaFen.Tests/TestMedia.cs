@@ -45,7 +45,8 @@ namespace NordaFen.Tests
                 File.WriteAllText(srtPath, srt);
                 args.AddRange(new[] { "-i", srtPath, "-map", "0", "-map", "1", "-map", "2", "-c:s", "srt", "-metadata:s:s:0", "language=eng" });
             }
-            args.AddRange(new[] { "-c:v", "libx264", "-preset", "ultrafast", "-c:a", "aac", "-shortest", path });
+            // An explicit length rather than -shortest, which would cut the file at the lone subtitle packet.
+            args.AddRange(new[] { "-c:v", "libx264", "-pix_fmt", "yuv420p", "-preset", "ultrafast", "-c:a", "aac", "-t", seconds.ToString(System.Globalization.CultureInfo.InvariantCulture), path });
             Run("ffmpeg", args.ToArray());
             return path;
         }
