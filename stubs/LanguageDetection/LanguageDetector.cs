@@ -25,7 +25,9 @@ namespace LanguageDetection
         public string? Detect(string text)
         {
             if (_languages.Count < 2) throw new InvalidOperationException("AddAllLanguages must be called first.");
-            _detector ??= LanguageDetectorBuilder.FromLanguages(_languages.ToArray()).Build();
+            // The program detects on its UI thread: Lingua's low-accuracy mode (trigram models)
+            // loads in about two seconds, where its full models take about twenty.
+            _detector ??= LanguageDetectorBuilder.FromLanguages(_languages.ToArray()).WithLowAccuracyMode().Build();
             var language = _detector.DetectLanguageOf(text);
             if (language == Language.Unknown) return null;
             return LanguageInfo.IsoCode6393(language).ToString().ToLowerInvariant();
