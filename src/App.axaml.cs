@@ -30,7 +30,9 @@ namespace NordaFen
                 var (vm, licenseManager) = Compose(player);
                 var window = new MainWindow { DataContext = vm };
                 vm.RequestFileOpen += window.OpenFile;
-                ApplyPreferences(vm, PreferencesManager.Load());
+                // Applied once the window is open, so a restored playlist plays inside the video
+                // view rather than in a window of libvlc's own.
+                window.Opened += (_, _) => ApplyPreferences(vm, PreferencesManager.Load());
                 desktop.MainWindow = window;
 
                 desktop.Exit += (_, _) =>

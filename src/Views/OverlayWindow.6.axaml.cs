@@ -124,27 +124,30 @@ namespace NordaFen.Views
                 Width = 14,
                 Height = 14,
                 CornerRadius = new CornerRadius(7),
-                Background = new ImmutableSolidColorBrush(0xFF9CA3AF),
                 HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
-                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                Margin = new Thickness(3, 0, 0, 0)
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
             }.RegisterInNameScope(scope);
+            // The unchecked look is set at template priority, so the theme's :checked, hover and
+            // disabled styles can override it.
+            knob.SetValue(Border.BackgroundProperty, new ImmutableSolidColorBrush(0xFF9CA3AF), Avalonia.Data.BindingPriority.Template);
+            knob.SetValue(MarginProperty, new Thickness(3, 0, 0, 0), Avalonia.Data.BindingPriority.Template);
             // ToggleSwitch itself requires its two knob panels; the knob moves inside them.
             var movingKnobs = new Panel { Name = "PART_MovingKnobs", Children = { knob } }.RegisterInNameScope(scope);
             var switchKnob = new Panel { Name = "PART_SwitchKnob", Children = { movingKnobs } }.RegisterInNameScope(scope);
 
-            return new Border
+            var track = new Border
             {
                 Name = "PART_SwitchKnobBounds",
                 Width = 40,
                 Height = 20,
                 CornerRadius = new CornerRadius(10),
-                Background = new ImmutableSolidColorBrush(0x26FFFFFF),
-                BorderBrush = new ImmutableSolidColorBrush(0x30FFFFFF),
                 BorderThickness = new Thickness(1),
                 VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
                 Child = switchKnob
             }.RegisterInNameScope(scope);
+            track.SetValue(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x26FFFFFF), Avalonia.Data.BindingPriority.Template);
+            track.SetValue(Border.BorderBrushProperty, new ImmutableSolidColorBrush(0x30FFFFFF), Avalonia.Data.BindingPriority.Template);
+            return track;
         }
 
         // ═══════════════════════════════════════════════════════════════════
