@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using NordaFen.ViewModels;
 using Xunit;
 
@@ -42,8 +45,13 @@ namespace NordaFen.Tests
 
             app.Vm.IsClickTranslationEnabled = true;
             Assert.False(app.Vm.IsDoubleSubtitleEnabled);
-            Assert.Equal("Gato", await app.Vm.TranslateWordAsync("Cat"));
-            app.Vm.OnWordOrPhraseClicked();
+            Button? word = null;
+            await TestMedia.Until(() => (word = app.Overlay!.FindControl<Border>("SubtitleZone")!
+                .GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.IsEnabled && b.Classes.Contains("click-mode"))) != null);
+            word!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var tooltip = app.Overlay!.FindControl<TextBlock>("WordTooltipText")!;
+            await TestMedia.Until(() => tooltip.Text == "The  →  El");
+            Assert.True(app.Overlay.FindControl<Border>("WordTooltip")!.IsVisible);
             await TestMedia.Until(() => !app.Vm.IsPlaying);
             Assert.True(app.Vm.IsPausedByWordClick);
             app.Vm.ShowPhraseTranslation();
