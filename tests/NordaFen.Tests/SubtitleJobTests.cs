@@ -100,27 +100,32 @@ namespace NordaFen.Tests
 
             var first = TestMedia.Video(5, speech: "Hello. This is a test. The weather is good today.");
             var second = TestMedia.Video(3, speech: "Second video.");
+            var third = TestMedia.Video(3, speech: "Third video here.");
             app.Vm.OpenAndPlay(first);
             _ = app.Vm.LoadSubtitleForCurrentVideo();
             Assert.Contains(app.Vm.Notifications, n => n.IsTranscriptionQueue && n.Title == Path.GetFileNameWithoutExtension(first));
 
             app.Vm.OpenAndPlay(second);
             _ = app.Vm.LoadSubtitleForCurrentVideo();
+            app.Vm.OpenAndPlay(third);
+            _ = app.Vm.LoadSubtitleForCurrentVideo();
             _ = app.Vm.LoadSubtitleForCurrentVideo();
             Assert.Contains(app.Vm.Notifications, n => n.Message == "Cette vidéo est déjà dans la file d'attente.");
-            Assert.Equal("1", app.Vm.QueueCountText);
+            Assert.Equal(new[] { second, third }, app.Vm.TranscriptionQueueItems.Select(i => i.FilePath));
+            Assert.Equal("2", app.Vm.QueueCountText);
             app.Vm.RemoveFromTranscriptionQueueCommand.Execute(app.Vm.TranscriptionQueueItems[0]);
-            Assert.False(app.Vm.HasQueuedItems);
+            Assert.Equal(new[] { third }, app.Vm.TranscriptionQueueItems.Select(i => i.FilePath));
 
+            // Cancelling the running job starts the next queued one.
             app.Vm.CancelCurrentTranscriptionCommand.Execute(null);
-            await TestMedia.Until(() => app.Vm.Notifications.Any(n => n.Message.StartsWith("Génération des sous-titres annulée")) && !app.Vm.HasTranscriptionCurrentItem, 30000);
-
-            _ = app.Vm.LoadSubtitleForCurrentVideo();
+            await TestMedia.Until(() => app.Vm.TranscriptionCurrentItem?.FilePath == third, 30000);
+            Assert.Contains(app.Vm.Notifications, n => n.Message.StartsWith("Génération des sous-titres annulée"));
+            Assert.False(app.Vm.HasQueuedItems);
             await TestMedia.Until(() => app.Vm.SelectedSubtitleTrack?.Name == "Générés automatiquement", 60000);
             Assert.NotEmpty(app.Vm.SelectedSubtitleTrack!.Track.Items);
 
             using var next = new AppHarness();
-            next.Vm.OpenAndPlay(second);
+            next.Vm.OpenAndPlay(third);
             next.Vm.IsClickTranslationEnabled = true;
             await TestMedia.Until(() => next.Vm.SelectedSubtitleTrack?.Name == "Générés automatiquement");
             Assert.False(next.Vm.HasTranscriptionCurrentItem);
