@@ -57,6 +57,18 @@ namespace NordaFen.Tests
             Key(overlay, Avalonia.Input.Key.M);
             Assert.Equal(0, app.Vm.Volume);
 
+            // A click on the seek bar jumps there.
+            var seekBar = overlay.GetVisualDescendants().OfType<NordaFen.Controls.SeekBar>().Single();
+            var at = seekBar.TranslatePoint(new Point(7 + (seekBar.Bounds.Width - 14) * 0.75, seekBar.Bounds.Height / 2), overlay)!.Value;
+            overlay.MouseDown(at, MouseButton.Left);
+            overlay.MouseUp(at, MouseButton.Left);
+            await TestMedia.Until(() => Math.Abs(app.Vm.PositionMilliseconds - app.Vm.DurationMilliseconds * 0.75) < 300);
+
+            Key(overlay, Avalonia.Input.Key.F11);
+            Assert.Equal(WindowState.FullScreen, app.Window!.WindowState);
+            Key(overlay, Avalonia.Input.Key.Escape);
+            Assert.NotEqual(WindowState.FullScreen, app.Window.WindowState);
+
             var remaining = app.Vm.DisplayDurationText;
             app.Vm.ShowRemainingDuration = false;
             Assert.NotEqual(remaining, app.Vm.DisplayDurationText);
@@ -83,6 +95,20 @@ namespace NordaFen.Tests
             Assert.Equal(new[] { a, b }, playlist.Items.Select(i => i.FilePath));
             Assert.Equal(a, app.Vm.MediaUrl);
 
+            // Dragging a row's handle one row down swaps it with the next.
+            var listBox = (await OpenPlaylist(app)).FindControl<ListBox>("PlaylistListBox")!;
+            await TestMedia.Until(() => listBox.ContainerFromIndex(1)?.IsArrangeValid == true);
+            var row = (Control)listBox.ContainerFromIndex(0)!;
+            var handle = row.GetVisualDescendants().OfType<Border>().First(x => ToolTip.GetTip(x) as string == "Glisser pour réordonner");
+            var start = handle.TranslatePoint(new Point(handle.Bounds.Width / 2, handle.Bounds.Height / 2), app.Overlay!)!.Value;
+            var end = start + new Point(0, row.Bounds.Height);
+            app.Overlay!.MouseDown(start, MouseButton.Left);
+            app.Overlay.MouseMove(end);
+            app.Overlay.MouseUp(end, MouseButton.Left);
+            Assert.Equal(new[] { b, a }, playlist.Items.Select(i => i.FilePath));
+            Assert.Equal(a, app.Vm.MediaUrl);
+            playlist.MoveMedia(1, 0);
+
             app.Vm.NextTrackCommand.Execute(null);
             Assert.Equal(b, app.Vm.MediaUrl);
             app.Vm.PreviousTrackCommand.Execute(null);
@@ -96,6 +122,13 @@ namespace NordaFen.Tests
             playlist.SelectMedia(2);
             Assert.Contains(app.Vm.Notifications, n => n.Type == NotificationType.Error && n.Message.Contains("absent"));
             Assert.Equal(a, app.Vm.MediaUrl);
+        }
+
+        private static async Task<NordaFen.Views.OverlayWindow> OpenPlaylist(AppHarness app)
+        {
+            app.Vm.TogglePlaylistCommand.Execute(null);
+            await TestMedia.Until(() => app.Overlay!.FindControl<Border>("PlaylistPanel")!.IsVisible);
+            return app.Overlay!;
         }
 
         [AvaloniaFact]
