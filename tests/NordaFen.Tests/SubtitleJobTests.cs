@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -56,7 +59,7 @@ namespace NordaFen.Tests
         public async Task Embedded_track_is_shown_and_the_toggle_is_refused_while_a_mode_needs_it()
         {
             using var app = new AppHarness();
-            await app.ShowAsync();
+            var overlay = await app.ShowAsync();
             app.Vm.OpenAndPlay(TestMedia.Video(5, srt: Srt));
             await TestMedia.Until(() => app.Vm.SelectedSubtitleTrack != null);
             app.Vm.Position = TimeSpan.FromSeconds(1.2);
@@ -71,6 +74,14 @@ namespace NordaFen.Tests
             Assert.True(app.Vm.IsSubtitleVisible);
             Assert.Contains(app.Vm.Notifications, n => n.Message.StartsWith("Ce mode a besoin de sous-titres"));
             Assert.False(app.Vm.IsSubtitleToggleEnabled);
+
+            // The locked toggle refuses a click with its own message.
+            var toggle = overlay.FindControl<ToggleSwitch>("SubtitleToggle")!;
+            var centre = toggle.TranslatePoint(new Avalonia.Point(toggle.Bounds.Width / 2, toggle.Bounds.Height / 2), overlay)!.Value;
+            overlay.MouseDown(centre, Avalonia.Input.MouseButton.Left);
+            overlay.MouseUp(centre, Avalonia.Input.MouseButton.Left);
+            Assert.True(app.Vm.IsSubtitleVisible);
+            Assert.Contains(app.Vm.Notifications, n => n.Message.StartsWith("Les sous-titres sont obligatoires"));
         }
 
         [AvaloniaFact]
