@@ -82,6 +82,35 @@ namespace NordaFen.Tests
         }
 
         [AvaloniaFact]
+        public async Task Current_subtitle_is_spoken_by_both_buttons_and_each_new_line_when_reading_aloud()
+        {
+            using var app = await WithSubtitles("1\n00:00:00,000 --> 00:00:02,000\nThe cat\n\n2\n00:00:02,000 --> 00:00:05,000\nThe dog\n");
+            await TestMedia.Until(() => app.Vm.IsBackendReady, 20000);
+            var player = typeof(MainWindowViewModel).GetField("_ttsMediaPlayer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+            int speaking = 0;
+            app.Vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(MainWindowViewModel.IsTtsPlaying) && app.Vm.IsTtsPlaying) speaking++; };
+
+            app.Vm.PauseCommand.Execute(null);
+            await TestMedia.Until(() => !app.Vm.IsPlaying);
+            app.Vm.Position = TimeSpan.FromSeconds(1);
+            var speak = app.Overlay!.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "Lire le sous-titre actuel");
+            speak.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await TestMedia.Until(() => speaking == 1 && !app.Vm.IsTtsPlaying && player.GetValue(app.Vm) != null, 20000);
+
+            // The flyout's button is the second way to the same speech.
+            var method = typeof(NordaFen.Views.OverlayWindow).GetMethod("SpeakCurrentSubtitleMenu_Click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+            method.Invoke(app.Overlay, new object?[] { speak, new RoutedEventArgs() });
+            await TestMedia.Until(() => speaking == 2 && !app.Vm.IsTtsPlaying, 20000);
+
+            app.Vm.IsContinuousTranslationEnabled = true;
+            app.Vm.IsTtsEnabled = true;
+            app.Vm.Position = TimeSpan.FromSeconds(0.5);
+            var before = player.GetValue(app.Vm);
+            app.Vm.Position = TimeSpan.FromSeconds(3);
+            await TestMedia.Until(() => !ReferenceEquals(player.GetValue(app.Vm), before), 20000);
+        }
+
+        [AvaloniaFact]
         public async Task Dubbing_hides_subtitles_ducks_the_film_and_is_refused_for_portuguese()
         {
             using var app = await WithSubtitles("1\n00:00:00,000 --> 00:00:05,000\nThe cat\n");
