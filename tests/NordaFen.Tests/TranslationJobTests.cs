@@ -2,7 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
@@ -54,9 +58,23 @@ namespace NordaFen.Tests
             Assert.True(app.Overlay.FindControl<Border>("WordTooltip")!.IsVisible);
             await TestMedia.Until(() => !app.Vm.IsPlaying);
             Assert.True(app.Vm.IsPausedByWordClick);
-            app.Vm.ShowPhraseTranslation();
+            bool spoke = false;
+            app.Vm.PropertyChanged += (_, e) => spoke |= e.PropertyName == nameof(MainWindowViewModel.IsTtsPlaying) && app.Vm.IsTtsPlaying;
+            app.Overlay.FindControl<Border>("WordTooltip")!.GetVisualDescendants().OfType<Button>().Single()
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await TestMedia.Until(() => spoke);
+
+            // A right click on a word shows the line's translation.
+            var at = word.TranslatePoint(new Point(word.Bounds.Width / 2, word.Bounds.Height / 2), app.Overlay)!.Value;
+            app.Overlay.MouseDown(at, MouseButton.Right);
+            app.Overlay.MouseUp(at, MouseButton.Right);
             Assert.Equal("El gato", app.Vm.TranslationDisplay);
-            app.Vm.ResumeFromWordPause();
+            Assert.True(app.Overlay.FindControl<Border>("PhraseTooltip")!.IsVisible);
+
+            // A click on the video closes the tooltips and resumes.
+            app.Overlay.MouseDown(new Point(300, 120), MouseButton.Left);
+            app.Overlay.MouseUp(new Point(300, 120), MouseButton.Left);
+            Assert.False(app.Overlay.FindControl<Border>("PhraseTooltip")!.IsVisible);
             await TestMedia.Until(() => app.Vm.IsPlaying);
 
             app.Vm.OpenAndPlay(TestMedia.Video(3));
@@ -74,6 +92,15 @@ namespace NordaFen.Tests
             Assert.Contains(app.Vm.Notifications, n => n.Message == "Langue source ajustée automatiquement : Français.");
             Assert.Equal(new[] { "en", "es" }, app.Vm.LanguesDisponibles.Select(l => l.Code));
             Assert.Equal("en", app.Vm.LangueCible);
+
+            // The mismatch dialog's buttons close it.
+            app.Vm.ShowLanguageMismatchDialog = true;
+            var dialog = app.Overlay!.FindControl<Border>("LanguageMismatchDialog")!;
+            Assert.True(dialog.IsVisible);
+            dialog.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == app.Vm.LanguageMismatchKeepButtonText)
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.False(dialog.IsVisible);
+            Assert.Equal("fr", app.Vm.LangueSource);
 
             item.Traductions["en"] = "stale";
             app.Vm.SelectedLangueSource = app.Vm.LanguesSource.First(l => l.Code == "ja");
@@ -124,6 +151,7 @@ namespace NordaFen.Tests
             app.Vm.SelectedLangueCible = app.Vm.LanguesDisponibles.First(l => l.Code == "es");
             app.Vm.IsAudioTranslationEnabled = true;
             Assert.True(app.Vm.IsAudioTranslationEnabled);
+            Assert.Contains(app.Vm.Notifications, n => n.Message.StartsWith("Préparation du doublage"));
             Assert.False(app.Vm.IsSubtitleVisible);
             Assert.Equal(50, ((LibVLCSharp.Shared.MediaPlayer)app.Vm.Player!).Volume);
             await TestMedia.Until(() => !app.Vm.IsAudioTranslationBuilding, 20000);
