@@ -127,7 +127,11 @@ namespace NordaFen.Tests
         private static async Task<NordaFen.Views.OverlayWindow> OpenPlaylist(AppHarness app)
         {
             app.Vm.TogglePlaylistCommand.Execute(null);
-            await TestMedia.Until(() => app.Overlay!.FindControl<Border>("PlaylistPanel")!.IsVisible);
+            var panel = app.Overlay!.FindControl<Border>("PlaylistPanel")!;
+            // The panel slides in (250 ms); the drag starts once it has stopped.
+            await TestMedia.Until(() => panel.IsVisible);
+            await Task.Delay(400);
+            await TestMedia.Until(() => panel.RenderTransform is Avalonia.Media.TranslateTransform { X: 0 });
             return app.Overlay!;
         }
 
