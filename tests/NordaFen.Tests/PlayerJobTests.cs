@@ -205,6 +205,8 @@ namespace NordaFen.Tests
             Assert.False(app.Vm.IsPro);
             Assert.False(app.Vm.CanUseProFeatures);
             Assert.Equal("Essai terminé", overlay.FindControl<TextBlock>("LicenseTitleText")!.Text);
+            close.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.False(NordaFen.Views.ModalCoordinator.IsAnyActive);
 
             var error = overlay.FindControl<TextBlock>("LicenseErrorText")!;
             var validate = overlay.FindControl<Button>("LicenseValidateButton")!;
@@ -222,6 +224,14 @@ namespace NordaFen.Tests
             close.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await check.WaitAsync(TimeSpan.FromSeconds(5));
             await TestMedia.Until(() => !panel.IsVisible);
+
+            // The title bar's licence button opens it again with the same status.
+            overlay.FindControl<Border>("TitleBar")!.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == "Licence")
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.True(panel.IsVisible);
+            Assert.Equal("Essai terminé", overlay.FindControl<TextBlock>("LicenseTitleText")!.Text);
+            close.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.False(NordaFen.Views.ModalCoordinator.IsAnyActive);
         }
     }
 }
