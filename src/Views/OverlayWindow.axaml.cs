@@ -136,6 +136,8 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
         var controlBar = this.FindControl<Border>("ControlBar");
         if (controlBar != null)
         {
+            controlBar.PointerEntered += OnControlBarPointerEntered;
+            controlBar.PointerExited += OnControlBarPointerExited;
             // LayoutUpdated fires on every layout pass, so the subtitle and notification positions
             // follow any change in the control bar's size.
             controlBar.LayoutUpdated += (_, _) =>

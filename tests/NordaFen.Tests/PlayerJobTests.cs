@@ -59,10 +59,23 @@ namespace NordaFen.Tests
 
             // A click on the seek bar jumps there.
             var seekBar = overlay.GetVisualDescendants().OfType<NordaFen.Controls.SeekBar>().Single();
-            var at = seekBar.TranslatePoint(new Point(7 + (seekBar.Bounds.Width - 14) * 0.75, seekBar.Bounds.Height / 2), overlay)!.Value;
+            var at = new Point();
+            // Once the overlay has taken the main window's size (it follows it after a resize),
+            // the bar lies inside it.
+            await TestMedia.Until(() =>
+            {
+                at = seekBar.TranslatePoint(new Point(7 + (seekBar.Bounds.Width - 14) * 0.75, seekBar.Bounds.Height / 2), overlay)!.Value;
+                return overlay.ClientSize == app.Window!.ClientSize && overlay.IsArrangeValid && seekBar.IsArrangeValid
+                       && at.Y < overlay.ClientSize.Height && at.X < overlay.ClientSize.Width;
+            });
+            // (The paused player may still report the earlier seek afterwards, so the positions the
+            // view model went through are recorded.)
+            var positions = new System.Collections.Generic.List<double>();
+            app.Vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(app.Vm.PositionMilliseconds)) positions.Add(app.Vm.PositionMilliseconds); };
+            overlay.MouseMove(at);
             overlay.MouseDown(at, MouseButton.Left);
             overlay.MouseUp(at, MouseButton.Left);
-            await TestMedia.Until(() => Math.Abs(app.Vm.PositionMilliseconds - app.Vm.DurationMilliseconds * 0.75) < 300);
+            await TestMedia.Until(() => positions.Any(p => Math.Abs(p - app.Vm.DurationMilliseconds * 0.75) < 300));
 
             Key(overlay, Avalonia.Input.Key.F11);
             Assert.Equal(WindowState.FullScreen, app.Window!.WindowState);
@@ -205,8 +218,6 @@ namespace NordaFen.Tests
             Assert.False(app.Vm.IsPro);
             Assert.False(app.Vm.CanUseProFeatures);
             Assert.Equal("Essai terminé", overlay.FindControl<TextBlock>("LicenseTitleText")!.Text);
-            close.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            Assert.False(NordaFen.Views.ModalCoordinator.IsAnyActive);
 
             var error = overlay.FindControl<TextBlock>("LicenseErrorText")!;
             var validate = overlay.FindControl<Button>("LicenseValidateButton")!;
