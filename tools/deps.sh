@@ -4,7 +4,7 @@
 # espeak-ng, and Xvfb for a screen where none is set.
 set -euo pipefail
 pkgs=(libvlc-dev libvlc5 vlc-plugin-base vlc-plugin-video-output ffmpeg espeak-ng pocketsphinx pocketsphinx-en-us
-      apertium apertium-eng-spa apertium-fr-es xvfb fonts-dejavu-core python3)
+      apertium apertium-eng-spa apertium-fr-es apertium-es-pt apertium-spa-ita xvfb fonts-dejavu-core python3)
 missing=()
 for p in "${pkgs[@]}"; do
   dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")

@@ -21,8 +21,11 @@ import threading
 import urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
-# Apertium modes for the pairs Debian serves (apertium-eng-spa, apertium-fr-es).
-APERTIUM_MODES = {("en", "es"): "eng-spa", ("fr", "es"): "fr-es"}
+# Apertium modes for the pairs Debian serves (apertium-eng-spa, apertium-fr-es, apertium-es-pt,
+# apertium-spa-ita): a direct mode where there is one, else two modes in a row through Spanish.
+APERTIUM_MODES = {("en", "es"): ["eng-spa"], ("fr", "es"): ["fr-es"],
+                  ("en", "fr"): ["eng-spa", "es-fr"], ("fr", "en"): ["fr-es", "spa-eng"],
+                  ("en", "pt"): ["eng-spa", "es-pt"], ("en", "it"): ["eng-spa", "spa-ita"]}
 # A pause longer than this between two recognised words starts a new subtitle segment.
 SEGMENT_PAUSE_SECONDS = 0.5
 SEGMENT_MAX_WORDS = 12
@@ -37,11 +40,13 @@ def run(cmd, data=None, timeout=600):
 
 
 def translate(text, from_code, to_code):
-    mode = APERTIUM_MODES.get((from_code, to_code))
-    if mode is None or not text.strip():
+    modes = APERTIUM_MODES.get((from_code, to_code))
+    if modes is None or not text.strip():
         # Pairs apertium does not serve get the program's own stand-in form (TranslateServiceMock).
         return f"[{to_code}] {text}" if text.strip() else ""
-    out = run(["apertium", "-u", mode], text.encode("utf-8"))
+    out = text.encode("utf-8")
+    for mode in modes:
+        out = run(["apertium", "-u", mode], out)
     return out.decode("utf-8").strip()
 
 

@@ -36,16 +36,16 @@ namespace NordaFen.Tests
         public async Task Modes_exclude_each_other_and_show_the_translation()
         {
             using var app = await WithSubtitles("1\n00:00:00,000 --> 00:00:05,000\nThe cat\n");
-            app.Vm.SelectedLangueCible = app.Vm.LanguesDisponibles.First(l => l.Code == "es");
+            Assert.Equal("fr", app.Vm.LangueCible);
 
             app.Vm.IsContinuousTranslationEnabled = true;
-            await TestMedia.Until(() => Shown(app.Vm) == "El gato");
+            await TestMedia.Until(() => Shown(app.Vm) == "Le chat");
             Assert.Equal("The", app.Vm.Words[0].OriginalText);
 
             app.Vm.IsDoubleSubtitleEnabled = true;
             Assert.False(app.Vm.IsContinuousTranslationEnabled);
             await TestMedia.Until(() => Shown(app.Vm) == "The cat");
-            Assert.Equal("El gato", app.Vm.CurrentPhraseTranslation);
+            Assert.Equal("Le chat", app.Vm.CurrentPhraseTranslation);
 
             app.Vm.IsClickTranslationEnabled = true;
             Assert.False(app.Vm.IsDoubleSubtitleEnabled);
@@ -54,7 +54,7 @@ namespace NordaFen.Tests
                 .GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.IsEnabled && b.Classes.Contains("click-mode"))) != null);
             word!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             var tooltip = app.Overlay!.FindControl<TextBlock>("WordTooltipText")!;
-            await TestMedia.Until(() => tooltip.Text == "The  →  El");
+            await TestMedia.Until(() => tooltip.Text == "The  →  Le");
             Assert.True(app.Overlay.FindControl<Border>("WordTooltip")!.IsVisible);
             await TestMedia.Until(() => !app.Vm.IsPlaying);
             Assert.True(app.Vm.IsPausedByWordClick);
@@ -68,7 +68,7 @@ namespace NordaFen.Tests
             var at = word.TranslatePoint(new Point(word.Bounds.Width / 2, word.Bounds.Height / 2), app.Overlay)!.Value;
             app.Overlay.MouseDown(at, MouseButton.Right);
             app.Overlay.MouseUp(at, MouseButton.Right);
-            Assert.Equal("El gato", app.Vm.TranslationDisplay);
+            Assert.Equal("Le chat", app.Vm.TranslationDisplay);
             Assert.True(app.Overlay.FindControl<Border>("PhraseTooltip")!.IsVisible);
 
             // A click on the video closes the tooltips and resumes.
