@@ -13,7 +13,11 @@ namespace NordaFen.Converters
             {
                 return collection.Count == 0;
             }
-            // A lazy IEnumerable that is not an ICollection is also reported as empty.
+            // A lazy IEnumerable that is not an ICollection is empty when it yields nothing.
+            if (value is IEnumerable enumerable)
+            {
+                return !enumerable.GetEnumerator().MoveNext();
+            }
             return true;
         }
 

@@ -34,6 +34,7 @@ namespace NordaFen.Services
             _player.EndReached += OnEndReached;
             _player.Playing += OnPlaying;
             _player.Paused += OnPause;
+            _player.Stopped += OnPause;
             _player.LengthChanged += OnLengthChanged;
             _player.EncounteredError += OnEncounteredError;
         }
@@ -46,7 +47,8 @@ namespace NordaFen.Services
             _lastRequestedPath = mediaPath;
             try
             {
-                var media = new Media(_libVLC, mediaPath, FromType.FromPath);
+                // The player keeps its own reference to the media, so this one is released here.
+                using var media = new Media(_libVLC, mediaPath, FromType.FromPath);
                 _player.Play(media);
             }
             catch (Exception ex)

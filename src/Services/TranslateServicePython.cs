@@ -72,12 +72,12 @@ namespace NordaFen.Services
                     translatedCount = offset + translations.Count;
                     onProgress?.Invoke(Math.Min(translatedCount, total), total);
 
+                    // A cancelled run returns without saving: its item count would still match,
+                    // so a later load would take the partial results for a complete cache.
                     if (wasCancelled)
-                        break;
+                        return;
                 }
 
-                // Partial results from a cancelled run are saved too. Their item count still
-                // matches, so a later load treats them as a complete cache.
                 if (_subtitleService != null && videoPath != null)
                 {
                     try

@@ -98,6 +98,9 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
             ForceDisableClickTranslation();
             ForceDisableContinuousTranslation();
             ForceDisableDoubleSubtitle();
+            // The cache may hold original-language clips from reading aloud: they are dropped, and
+            // their pre-generation stopped, so none is played as the dubbing.
+            InvalidateTtsCache();
             _previousSubtitleVisibility = IsSubtitleVisible;
             IsSubtitleVisible = false;
             _lastTtsPlaybackRate = 1f;
@@ -275,7 +278,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
 
         // Prefetching starts only after this segment has finished playing or was cancelled. At
         // most the next block is generated ahead of time.
-        _ = PrefetchTranslatedSegmentAsync(subtitleIndex + 1, track);
+        _ = PrefetchTranslatedSegmentAsync(subtitleIndex + 1, track, ct);
     }
 
     // Le silence de tête est coupé avant mise en cache et lecture.
@@ -318,7 +321,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         }
     }
     /// <summary>Génère en arrière-plan (sans jouer) l'audio du segment suivant pour qu'il soit déjà prêt quand son heure arrive.</summary>
-    private async Task PrefetchTranslatedSegmentAsync(int subtitleIndex, SubtitleTrack track)
+    private async Task PrefetchTranslatedSegmentAsync(int subtitleIndex, SubtitleTrack track, CancellationToken ct)
     {
         if (subtitleIndex < 0 || subtitleIndex >= track.Items.Count) return;
         // Two checks avoid duplicate server work: the block is already cached, or its generation
@@ -336,6 +339,9 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
                 voice = TtsVoices.Values.FirstOrDefault() ?? "en_US-lessac-medium";
 
             var bytes = await GetTrimmedTtsAudioAsync(text, voice);
+            // As in GetOrGenerateTranslatedAudioAsync: once the segment is cancelled, the cache may
+            // have been cleared for another language or track, so the clip is not cached.
+            if (ct.IsCancellationRequested) return;
             if (bytes.Length > 0)
             {
                 _ttsContinuousCache[subtitleIndex] = bytes;
@@ -434,6 +440,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
                 notif.Progress = Math.Max(1, percent);
                 notif.ProgressPercentText = $"{Math.Round(percent)}%";
             });
+            _audioBuildProgressTracker?.Stop();
             _audioBuildProgressTracker = progressTracker;
 
             progressTracker.ReportReal(doneSegments, totalSegments);
@@ -451,6 +458,9 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
                 try
                 {
                     var bytes = await GetTrimmedTtsAudioAsync(text, voice);
+                    // A build cancelled while the clip was generated (language change, newer
+                    // build) stores nothing: the cache may already hold the new language.
+                    if (ct.IsCancellationRequested) break;
                     if (bytes.Length > 0)
                     {
                         _ttsContinuousCache[i] = bytes;
@@ -787,8 +797,8 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         set => SetProperty(ref _vitesseText, value);
     }
     /// <summary>
-    /// The seek flag is set only while Position is updated, so OnPositionChanged treats callbacks
-    /// in that window as a seek and cuts any synthesized speech that is playing.
+    /// The seek flag stays set until the player's next position callback, which OnPositionChanged
+    /// treats as a seek: it cuts any synthesized speech that is playing and clears the flag.
     /// </summary>
     public double PositionMilliseconds
     {
@@ -801,7 +811,6 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
             bool largeJump = Math.Abs(value - previousMilliseconds) > 8000;
             _isSeeking = true;
             Position = TimeSpan.FromMilliseconds(value);
-            _isSeeking = false;
 
             _playerService.Seek(TimeSpan.FromMilliseconds(value));
             updateRemainingTimeText();
@@ -955,6 +964,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         // Pendant un saut, l'audio de synthèse en cours est coupé.
         if (_isSeeking)
         {
+            _isSeeking = false;
             StopAllTtsPlayback(true);
             Position = obj;
             return;
@@ -1810,8 +1820,9 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         }
         else
         {
-            // Sans durée connue, estimation d'après la taille du fichier (en Mo).
-            long sizeMb = new FileInfo(filePath).Length / (1024 * 1024);
+            // Sans durée connue, estimation d'après la taille du fichier (en Mo). A file gone since
+            // it was queued counts as small; the job then fails in the try below, and the queue goes on.
+            long sizeMb = File.Exists(filePath) ? new FileInfo(filePath).Length / (1024 * 1024) : 0;
             (minMinutes, maxMinutes) = sizeMb switch
             {
                 < 100 => (1d, 2d),
@@ -2011,13 +2022,17 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
                     SelectedSubtitleTrack = info;
                     getSubtitle();
                     ShowNoSubtitleDialog = false;
+                    return;
+                }
+                catch (Exception)
+                {
+                    // An unreadable cache file counts as none: the dialog below may still be shown.
                 }
                 finally
                 {
                     IsCheckingInternalTracks = false;
                     TranscriptionStatus = "";
                 }
-                return;
             }
         }
 
@@ -2129,6 +2144,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         }
         // The tracker ignores progress from a job that is no longer current, because the
         // notification is shared by the whole queue.
+        _translationProgressTracker?.Stop();
         _translationProgressTracker = new SmoothProgressTracker((percent, _, _) =>
         {
             if (_translationNotification == null || _translationCurrentJob != job) return;
@@ -2520,7 +2536,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
                 try
                 {
                     var bytes = await _translateService.GetTtsAudioAsync(text, voice);
-                    if (bytes.Length > 0) _ttsContinuousCache[i] = bytes;
+                    if (bytes.Length > 0 && !ct.IsCancellationRequested) _ttsContinuousCache[i] = bytes;
                 }
                 catch (Exception) { }
 
@@ -2636,6 +2652,8 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
                 if (ct.IsCancellationRequested)
                 {
                     _ttsMediaPlayer.Stop();
+                    media.Dispose();
+                    stream.Dispose();
                     return;
                 }
                 // Le débit est réappliqué une fois la lecture réellement démarrée.
@@ -2652,6 +2670,12 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
                     // The 60-second ceiling keeps a clip that never raises EndReached from holding
                     // the lock and the worker thread forever.
                     endEvent.Wait(TimeSpan.FromSeconds(60));
+                }
+                // A cancelled clip raises neither end nor error, so its media is released here.
+                if (ct.IsCancellationRequested)
+                {
+                    media.Dispose();
+                    stream.Dispose();
                 }
             }
         }
@@ -2731,6 +2755,8 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
     {
         try { _ttsCacheCts?.Cancel(); } catch { }
         try { _audioCts?.Cancel(); } catch { }
+        // The playing clip holds the lock until it ends: cancelling its segment releases it now.
+        try { _currentSegmentCts?.Cancel(); } catch { }
 
         lock (_ttsPlayerLock)
         {

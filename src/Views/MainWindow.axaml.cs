@@ -208,8 +208,9 @@ namespace NordaFen.Views
 
         private void OnResizedHandler(object? sender, EventArgs e)
         {
-            // When owned-window is active, the OS resizes the overlay with the main window.
-            if (_isOverlaySynced) return;
+            // When owned-window is active, the OS moves the overlay with the main window, but its
+            // size still has to follow the client area.
+            if (_isOverlaySynced) { SyncOverlay(); return; }
             // Hide overlay while resizing, sync once on timer
             _overlay?.Hide();
             _showTimer?.Stop();

@@ -300,7 +300,8 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
         {
             // The list is built inside the try so access errors during enumeration are caught
             // here, not later in the caller's loop.
-            return Directory.EnumerateFiles(folderPath, "*.*", SearchOption.AllDirectories)
+            // Subfolders that cannot be read are skipped rather than failing the whole scan.
+            return Directory.EnumerateFiles(folderPath, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                 .Where(IsSupportedPlaylistFile)
                 .OrderBy(p => p, StringComparer.OrdinalIgnoreCase)
                 .ToList();

@@ -19,16 +19,17 @@ namespace NordaFen.Views
         /// </summary>
         private Control BuildPlaylistItemCard()
         {
-            // A fully transparent background rather than none keeps the whole card hit-testable,
-            // so hover and clicks register across empty areas too.
             var card = new Border
             {
                 Margin = new Thickness(8, 2, 8, 2),
-                Background = new ImmutableSolidColorBrush(Color.Parse("#00FFFFFF")),
                 CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(10, 9, 10, 9),
                 Cursor = new Cursor(StandardCursorType.Hand)
             };
+            // A fully transparent background rather than none keeps the whole card hit-testable,
+            // so hover and clicks register across empty areas too. It is set at style priority,
+            // so that the pointerover style below can replace it.
+            card.SetValue(Border.BackgroundProperty, new ImmutableSolidColorBrush(Color.Parse("#00FFFFFF")), BindingPriority.Style);
             // The pointerover style is scoped to this card's own Border, so it lightens only the
             // hovered row rather than every Border in the window.
             card.Styles.Add(new Style(x => x.OfType<Border>().Class(":pointerover"))

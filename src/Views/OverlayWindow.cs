@@ -277,8 +277,10 @@ namespace NordaFen.Views
             // Slides out by the same 340 offset used when showing.
             if (panel?.RenderTransform is TranslateTransform tt) tt.X = 340;
             // Waits 250 ms for the slide-out to finish before hiding the panel and scrim. This
-            // method is fire-and-forget, so callers continue without waiting.
+            // method is fire-and-forget, so callers continue without waiting. A playlist reopened
+            // in the meantime stays shown.
             await Task.Delay(250);
+            if (_currentVm?.IsPlaylistOpen == true) return;
             if (scrim != null) scrim.IsVisible = false;
             if (panel != null) panel.IsVisible = false;
         }

@@ -98,14 +98,21 @@ namespace NordaFen.Tests
         [Fact]
         public async Task Cancelled_batch_stops_with_what_it_has()
         {
+            var video = TestMedia.NewPath(".mp4");
+            File.WriteAllText(video, "not really a video");
             var track = Track(Enumerable.Repeat("The house is big", 48).ToArray());
             var jobId = Guid.NewGuid().ToString();
-            var run = _translate.TranslateTrackAsync(track, "en", "es", null, jobId);
+            var run = _translate.TranslateTrackAsync(track, "en", "es", video, jobId);
             while (!await _translate.CancelTranslateBatchAsync(jobId))
                 await Task.Delay(20);
             await run;
             int translated = track.Items.Count(i => i.Traductions.ContainsKey("es"));
             Assert.InRange(translated, 1, 47);
+
+            // Asked again, the same video and pair is translated in full: the partial run was not cached.
+            var again = Track(Enumerable.Repeat("The house is big", 48).ToArray());
+            await _translate.TranslateTrackAsync(again, "en", "es", video, null);
+            Assert.All(again.Items, i => Assert.Equal("La casa es grande", i.GetTranslation("es")));
         }
 
         [Fact]

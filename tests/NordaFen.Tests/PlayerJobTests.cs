@@ -86,6 +86,13 @@ namespace NordaFen.Tests
             app.Vm.ShowRemainingDuration = false;
             Assert.NotEqual(remaining, app.Vm.DisplayDurationText);
             Assert.Equal(app.Vm.DurationText, app.Vm.DisplayDurationText);
+
+            // A stopped player no longer counts as playing (well before the end of the video).
+            app.Vm.PositionMilliseconds = 0;
+            Key(overlay, Avalonia.Input.Key.Space);
+            await TestMedia.Until(() => app.Vm.IsPlaying);
+            app.Player.Stop();
+            await TestMedia.Until(() => !app.Vm.IsPlaying, 2000);
         }
 
         [AvaloniaFact]
@@ -108,9 +115,14 @@ namespace NordaFen.Tests
             Assert.Equal(new[] { a, b }, playlist.Items.Select(i => i.FilePath));
             Assert.Equal(a, app.Vm.MediaUrl);
 
-            // Dragging a row's handle one row down swaps it with the next.
+            // The row under the pointer lights up.
             var listBox = (await OpenPlaylist(app)).FindControl<ListBox>("PlaylistListBox")!;
             await TestMedia.Until(() => listBox.ContainerFromIndex(1)?.IsArrangeValid == true);
+            var card = (Border)((ListBoxItem)listBox.ContainerFromIndex(1)!).Presenter!.Child!;
+            app.Overlay!.MouseMove(card.TranslatePoint(new Point(card.Bounds.Width / 2, card.Bounds.Height / 2), app.Overlay)!.Value);
+            Assert.Equal(Avalonia.Media.Color.Parse("#10FFFFFF"), ((Avalonia.Media.ISolidColorBrush)card.Background!).Color);
+
+            // Dragging a row's handle one row down swaps it with the next.
             var row = (Control)listBox.ContainerFromIndex(0)!;
             var handle = row.GetVisualDescendants().OfType<Border>().First(x => ToolTip.GetTip(x) as string == "Glisser pour réordonner");
             var start = handle.TranslatePoint(new Point(handle.Bounds.Width / 2, handle.Bounds.Height / 2), app.Overlay!)!.Value;

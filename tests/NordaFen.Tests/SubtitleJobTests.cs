@@ -89,8 +89,13 @@ namespace NordaFen.Tests
         {
             using var app = new AppHarness();
             var overlay = await app.ShowAsync();
-            app.Vm.OpenAndPlay(TestMedia.Video(3));
+            var video = TestMedia.Video(3);
+            app.Vm.OpenAndPlay(video);
             await TestMedia.Until(() => !app.Vm.IsCheckingInternalTracks);
+            // A generated-subtitle cache file that cannot be read counts as none.
+            var cache = new NordaFen.Services.SubtitleService(new NordaFen.Services.PythonBackendClient()).GetCacheFilePath(video);
+            File.WriteAllText(cache, Srt);
+            using var locked = new FileStream(cache, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             app.Vm.IsDoubleSubtitleEnabled = true;
             var dialog = overlay.FindControl<Border>("NoSubtitleDialog")!;
             await TestMedia.Until(() => dialog.IsVisible);
@@ -118,19 +123,25 @@ namespace NordaFen.Tests
 
             app.Vm.OpenAndPlay(second);
             _ = app.Vm.LoadSubtitleForCurrentVideo();
+            var gone = TestMedia.Video(1);
+            app.Vm.OpenAndPlay(gone);
+            _ = app.Vm.LoadSubtitleForCurrentVideo();
             app.Vm.OpenAndPlay(third);
             _ = app.Vm.LoadSubtitleForCurrentVideo();
             _ = app.Vm.LoadSubtitleForCurrentVideo();
             Assert.Contains(app.Vm.Notifications, n => n.Message == "Cette vidéo est déjà dans la file d'attente.");
-            Assert.Equal(new[] { second, third }, app.Vm.TranscriptionQueueItems.Select(i => i.FilePath));
-            Assert.Equal("2", app.Vm.QueueCountText);
+            Assert.Equal(new[] { second, gone, third }, app.Vm.TranscriptionQueueItems.Select(i => i.FilePath));
+            Assert.Equal("3", app.Vm.QueueCountText);
             app.Vm.RemoveFromTranscriptionQueueCommand.Execute(app.Vm.TranscriptionQueueItems[0]);
-            Assert.Equal(new[] { third }, app.Vm.TranscriptionQueueItems.Select(i => i.FilePath));
+            Assert.Equal(new[] { gone, third }, app.Vm.TranscriptionQueueItems.Select(i => i.FilePath));
 
-            // Cancelling the running job starts the next queued one.
+            // Cancelling the running job starts the next queued one; a video whose file is gone
+            // before its turn fails alone, and the queue goes on.
+            File.Delete(gone);
             app.Vm.CancelCurrentTranscriptionCommand.Execute(null);
             await TestMedia.Until(() => app.Vm.TranscriptionCurrentItem?.FilePath == third, 30000);
             Assert.Contains(app.Vm.Notifications, n => n.Message.StartsWith("Génération des sous-titres annulée"));
+            Assert.Contains(app.Vm.Notifications, n => n.Message == "Impossible de générer les sous-titres pour « " + Path.GetFileNameWithoutExtension(gone) + " ». Réessayez.");
             Assert.False(app.Vm.HasQueuedItems);
             await TestMedia.Until(() => app.Vm.SelectedSubtitleTrack?.Name == "Générés automatiquement", 60000);
             Assert.NotEmpty(app.Vm.SelectedSubtitleTrack!.Track.Items);

@@ -137,11 +137,23 @@ namespace NordaFen.Tests
             await TestMedia.Until(() => !ReferenceEquals(player.GetValue(app.Vm), before), 20000);
         }
 
+        /// <summary>The dubbed clip of the first line in that language, as the helper service makes it.</summary>
+        private static async Task<byte[]> DubbedClip(AppHarness app, string lang) =>
+            NordaFen.Services.WavSilenceTrimmer.Trim((await new NordaFen.Services.TranslateServicePython(new NordaFen.Services.PythonBackendClient())
+                .GetTtsAudioAsync(app.Vm.SelectedSubtitleTrack!.Track.Items[0].GetTranslation(lang), app.Vm.TtsVoices[lang]))!);
+
         [AvaloniaFact]
         public async Task Dubbing_hides_subtitles_ducks_the_film_and_is_refused_for_portuguese()
         {
             using var app = await WithSubtitles("1\n00:00:00,000 --> 00:00:05,000\nThe cat\n");
             await TestMedia.Until(() => app.Vm.IsBackendReady, 20000);
+            app.Vm.PauseCommand.Execute(null);
+            var cache = (System.Collections.Generic.Dictionary<int, byte[]>)typeof(MainWindowViewModel)
+                .GetField("_ttsContinuousCache", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(app.Vm)!;
+            // Reading aloud caches the line in the original language first.
+            app.Vm.IsContinuousTranslationEnabled = true;
+            app.Vm.IsTtsEnabled = true;
+            await TestMedia.Until(() => cache.ContainsKey(0) && !app.Vm.IsTranslating, 20000);
 
             app.Vm.SelectedLangueCible = app.Vm.LanguesDisponibles.First(l => l.Code == "pt");
             app.Vm.IsAudioTranslationEnabled = true;
@@ -154,7 +166,16 @@ namespace NordaFen.Tests
             Assert.Contains(app.Vm.Notifications, n => n.Message.StartsWith("Préparation du doublage"));
             Assert.False(app.Vm.IsSubtitleVisible);
             Assert.Equal(50, ((LibVLCSharp.Shared.MediaPlayer)app.Vm.Player!).Volume);
-            await TestMedia.Until(() => !app.Vm.IsAudioTranslationBuilding, 20000);
+            await TestMedia.Until(() => !app.Vm.IsAudioTranslationBuilding && cache.ContainsKey(0), 20000);
+            var spanish = await DubbedClip(app, "es");
+            Assert.Equal(spanish, cache[0]);
+
+            // A language change while a clip is being made: the clip of the old language is not kept.
+            app.Vm.SelectedLangueCible = app.Vm.LanguesDisponibles.First(l => l.Code == "fr");
+            await TestMedia.Until(() => app.Vm.Notifications.Any(n => n.Message == "Préparation du doublage…" && n.Progress > 0), 20000);
+            app.Vm.SelectedLangueCible = app.Vm.LanguesDisponibles.First(l => l.Code == "it");
+            await TestMedia.Until(() => !app.Vm.IsAudioTranslationBuilding && cache.ContainsKey(0), 20000);
+            Assert.Equal(await DubbedClip(app, "it"), cache[0]);
 
             app.Vm.IsAudioTranslationEnabled = false;
             Assert.True(app.Vm.IsSubtitleVisible);
