@@ -2485,7 +2485,8 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
             else
             {
                 audioBytes = await _translateService.GetTtsAudioAsync(text, voice);
-                if (audioBytes.Length > 0) _ttsContinuousCache[subtitleIndex] = audioBytes;
+                // Dubbing turned on meanwhile cleared the cache: this original-language clip stays out of it.
+                if (audioBytes.Length > 0 && !IsAudioTranslationEnabled) _ttsContinuousCache[subtitleIndex] = audioBytes;
             }
 
             if (audioBytes != null && audioBytes.Length > 0)
