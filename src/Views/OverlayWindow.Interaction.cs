@@ -45,7 +45,7 @@ namespace NordaFen.Views
         }
 
         // ════════════════════════════════════════════════════════════════════
-        //  PHASE 3 + FULLSCREEN - Mouse tracking, auto-hide, controls show/hide
+        //  Mouse tracking, auto-hide, controls show/hide
         // ════════════════════════════════════════════════════════════════════
 
         private void OnPointerMovedOnVideo(object? sender, PointerEventArgs e)
@@ -105,13 +105,13 @@ namespace NordaFen.Views
 
             if (titleBar != null)
             {
-                titleBar.Opacity = 1;
+                titleBar.Opacity = VisibleOpacity;
                 titleBar.IsHitTestVisible = true;
                 if (titleBar.RenderTransform is TranslateTransform tt) tt.Y = 0;
             }
             if (controlBar != null)
             {
-                controlBar.Opacity = 1;
+                controlBar.Opacity = VisibleOpacity;
                 controlBar.IsHitTestVisible = true;
                 if (controlBar.RenderTransform is TranslateTransform tt) tt.Y = 0;
             }
@@ -133,13 +133,13 @@ namespace NordaFen.Views
 
             if (titleBar != null)
             {
-                titleBar.Opacity = 0;
+                titleBar.Opacity = HiddenOpacity;
                 titleBar.IsHitTestVisible = false;
                 if (titleBar.RenderTransform is TranslateTransform tt) tt.Y = -14;
             }
             if (controlBar != null)
             {
-                controlBar.Opacity = 0;
+                controlBar.Opacity = HiddenOpacity;
                 controlBar.IsHitTestVisible = false;
                 if (controlBar.RenderTransform is TranslateTransform tt) tt.Y = 14;
             }
@@ -367,7 +367,7 @@ namespace NordaFen.Views
         }
 
         // ════════════════════════════════════════════════════════════════════
-        //  PHASE 5A + 6 - Translation popup handlers
+        //  Translation popup handlers
         // ════════════════════════════════════════════════════════════════════
 
         // ── Display mode radio rows (click toggles that mode) ──────────────
@@ -599,13 +599,13 @@ namespace NordaFen.Views
         {
             // The help panel opens only if the coordinator grants the "help" slot; the slot is
             // released if the panels cannot be found, so it is not held with nothing shown.
-            if (!ModalCoordinator.TryAcquire("help")) return;
+            if (!ModalCoordinator.TryAcquire(ModalCoordinator.Keys.Help)) return;
             SyncOverlayTopmostWithModalState();
             var scrim = this.FindControl<Border>("HelpScrim");
             var panel = this.FindControl<Border>("HelpPanel");
             if (scrim == null || panel == null)
             {
-                ModalCoordinator.Release("help");
+                ModalCoordinator.Release(ModalCoordinator.Keys.Help);
                 SyncOverlayTopmostWithModalState();
                 return;
             }
@@ -625,7 +625,7 @@ namespace NordaFen.Views
             // HideModal is not awaited, so the slot is released while the fade-out is still
             // running.
             HideModal(scrim, panel);
-            ModalCoordinator.Release("help");
+            ModalCoordinator.Release(ModalCoordinator.Keys.Help);
             SyncOverlayTopmostWithModalState();
             if (IsFullscreenOrMaximized())
             {

@@ -152,7 +152,7 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
     {
         // ForceAcquire takes the "license" modal slot, and CloseLicensePanel releases the same
         // key; the topmost sync must follow each change of modal state.
-        ModalCoordinator.ForceAcquire("license");
+        ModalCoordinator.ForceAcquire(ModalCoordinator.Keys.License);
         SyncOverlayTopmostWithModalState();
         PopulateActivationPanel(status);
 
@@ -507,7 +507,7 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
         var scrim = this.FindControl<Border>("LicenseScrim");
         var panel = this.FindControl<Border>("LicensePanel");
         HideModal(scrim, panel);
-        ModalCoordinator.Release("license");
+        ModalCoordinator.Release(ModalCoordinator.Keys.License);
         SyncOverlayTopmostWithModalState();
 
         if (IsFullscreenOrMaximized())

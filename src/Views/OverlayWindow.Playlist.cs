@@ -318,7 +318,7 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
     {
         // Both add dialogs share one key, so only one picker can be open at a time; the finally
         // block always releases it, early returns included.
-        if (!ModalCoordinator.TryAcquire("playlist-add-dialog"))
+        if (!ModalCoordinator.TryAcquire(ModalCoordinator.Keys.PlaylistAddDialog))
             return;
 
         try
@@ -349,13 +349,13 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
         }
         finally
         {
-            ModalCoordinator.Release("playlist-add-dialog");
+            ModalCoordinator.Release(ModalCoordinator.Keys.PlaylistAddDialog);
         }
     }
 
     private async void OnAddFolderClick(object? sender, RoutedEventArgs e)
     {
-        if (!ModalCoordinator.TryAcquire("playlist-add-dialog"))
+        if (!ModalCoordinator.TryAcquire(ModalCoordinator.Keys.PlaylistAddDialog))
             return;
 
         try
@@ -378,7 +378,7 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
         }
         finally
         {
-            ModalCoordinator.Release("playlist-add-dialog");
+            ModalCoordinator.Release(ModalCoordinator.Keys.PlaylistAddDialog);
         }
     }
 
