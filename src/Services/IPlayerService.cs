@@ -15,7 +15,7 @@ public interface IPlayerService
     void Resume();
     void Pause();
     void Stop();
-    void Seek(TimeSpan positison);
+    void Seek(TimeSpan position);
     void SetVolume(double vol);
     void SetSpeed(double speed);
 

@@ -128,7 +128,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
             IsSubtitleVisible = _previousSubtitleVisibility;
         }
         // Refreshes the display, so subtitles come back at once when the mode turns off.
-        getSubtitle();
+        UpdateSubtitleDisplay();
     }
 
     private async Task CheckLanguageThenPrepareAudioAsync(SubtitleTrack? track)
@@ -169,7 +169,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
 
     private void ReportAudioTranslationError(string message)
         => AddNotification(message, NotificationType.Warning, TimeSpan.FromSeconds(4));
-    // Appelée depuis getSubtitle() à chaque changement de position quand le mode audio est actif :
+    // Appelée depuis UpdateSubtitleDisplay() à chaque changement de position quand le mode audio est actif :
     // vide l'affichage puis déclenche la lecture du bloc courant.
     internal void HandleAudioTranslationSubtitleSync()
     {
@@ -600,14 +600,14 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
     }
 
     public MainWindowViewModel(IPlayerService playerService,
-        SrtParser parse,
+        SrtParser parser,
         PlaylistViewModel playlistVm,
         SubtitleService subtitleService,
         TranslateServicePython translateService,
         LicenseManager licenseManager)
     {
         _playerService = playerService;
-        _parser = parse;
+        _parser = parser;
         _playlistVm = playlistVm;
         _subtitleService = subtitleService;
         _translateService = translateService;
@@ -618,7 +618,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         updateTextDuration();
         updateRemainingTimeText();
         updateVolumeText();
-        vitesseText();
+        updateVitesseText();
         TranslationDisplay = "";
 
 
@@ -631,7 +631,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
             }
         });
         PauseCommand = new RelayCommand(_ => _playerService.Pause());
-        PhraseClikedCommand = new RelayCommand(_ => ShowPhraseTranslation());
+        PhraseClickedCommand = new RelayCommand(_ => ShowPhraseTranslation());
         TogglePlaylistCommand = new RelayCommand(_ => IsPlaylistOpen = !IsPlaylistOpen);
         AddMediaCommand = new RelayCommand(_ => OpenFileAndAddToPlaylist());
         NextTrackCommand = new RelayCommand(_ =>
@@ -714,7 +714,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
             updateRemainingTimeText();
             OnPropertyChanged(nameof(DisplayDurationText));
 
-            getSubtitle();
+            UpdateSubtitleDisplay();
         }
     }
 
@@ -787,7 +787,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         set
         {
             SetProperty(ref _vitesse, value);
-            vitesseText();
+            updateVitesseText();
             _playerService.SetSpeed(value);
         }
     }
@@ -829,7 +829,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
     }
     public MediaPlayer? Player => _playerService.player;
 
-    public ICommand PhraseClikedCommand { get; }
+    public ICommand PhraseClickedCommand { get; }
 
     private bool _controlsVisible = true;
     public bool ControlsVisible { get => _controlsVisible; set => SetProperty(ref _controlsVisible, value); }
@@ -959,19 +959,19 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         IsTranslating = _translationCurrentJob != null && _translationCurrentJob.TargetItem == current;
         IsTranscribing = _transcriptionCurrentItem != null && _transcriptionCurrentItem == current;
     }
-    private void OnPositionChanged(TimeSpan obj)
+    private void OnPositionChanged(TimeSpan position)
     {
         // Pendant un saut, l'audio de synthèse en cours est coupé.
         if (_isSeeking)
         {
             _isSeeking = false;
             StopAllTtsPlayback(true);
-            Position = obj;
+            Position = position;
             return;
         }
-        Position = obj;
+        Position = position;
     }
-    private void OnStateChanged(bool obj) => IsPlaying = obj;
+    private void OnStateChanged(bool isPlaying) => IsPlaying = isPlaying;
     private void OnDurationChanged(TimeSpan span) => Duration = span;
     private void OnEndReached()
     {
@@ -1020,7 +1020,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         SetProperty(ref _volumeText, $"{(int)(_volume * 100)}%", nameof(VolumeText));
     }
 
-    private void vitesseText()
+    private void updateVitesseText()
     {
         SetProperty(ref _vitesseText, $"{_vitesse:0.##}x", nameof(VitesseText));
     }
@@ -1192,7 +1192,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         _playerService.Play(current.FilePath);
         MediaUrl = current.FilePath;
         RefreshSubtitleTracks();
-        getSubtitle();
+        UpdateSubtitleDisplay();
         _ = LoadInternalSubtitlesIfNeededAsync(current);
     }
 
@@ -1375,7 +1375,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
                 AddNotification("Doublage désactivé : aucune voix disponible pour le portugais.", NotificationType.Warning, TimeSpan.FromSeconds(4));
             }
             RaiseModeGuardsChanged();
-            getSubtitle();
+            UpdateSubtitleDisplay();
         }
     }
 
@@ -1432,7 +1432,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
             }
             if (!SetProperty(ref _isSubtitleVisible, value)) return;
             if (value) CheckSubtitleAvailability();
-            getSubtitle();
+            UpdateSubtitleDisplay();
         }
     }
 
@@ -1481,14 +1481,14 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
 
                 InvalidateTtsCache();
 
-                getSubtitle();
+                UpdateSubtitleDisplay();
 
                 _ = CheckSourceLanguageMismatchAsync(value?.Track);
             }
         }
     }
     /// <summary>Met à jour l'affichage du sous-titre courant (mots cliquables, ligne par ligne).</summary>
-    private void getSubtitle(bool force = false)
+    private void UpdateSubtitleDisplay(bool force = false)
     {
         if (IsAudioTranslationEnabled && IsAudioTranslationActive)
         {
@@ -1682,7 +1682,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         RefreshSubtitleTracks();
         SelectedSubtitleTrack = trackInfo;
         ShowNoSubtitleDialog = false;
-        getSubtitle();
+        UpdateSubtitleDisplay();
     }
 
     // ---- File de transcription ----
@@ -2001,7 +2001,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
         {
             SelectedSubtitleTrack = current.SubtitleTracks[0];
             current.ActiveSubtitleTrack = current.SubtitleTracks[0];
-            getSubtitle();
+            UpdateSubtitleDisplay();
             return;
         }
 
@@ -2020,7 +2020,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
                     current.ActiveSubtitleTrack = info;
                     RefreshSubtitleTracks();
                     SelectedSubtitleTrack = info;
-                    getSubtitle();
+                    UpdateSubtitleDisplay();
                     ShowNoSubtitleDialog = false;
                     return;
                 }
@@ -2162,7 +2162,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
                 // this language.
                 if (_playlistVm.CurrentItem == job.TargetItem && LangueCible == job.LangueCible)
                 {
-                    getSubtitle(true);
+                    UpdateSubtitleDisplay(true);
                 }
             });
         }
@@ -2276,7 +2276,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
             _ = CheckLanguageThenTranslateAsync(_playlistVm.CurrentItem?.ActiveSubtitleTrack?.Track, ForceDisableClickTranslation);
             AddNotification("Traduction au clic activée — cliquez sur un mot pour le traduire.", NotificationType.Success, TimeSpan.FromSeconds(3));
         }
-        getSubtitle(true);
+        UpdateSubtitleDisplay(true);
     }
 
     public bool IsContinuousTranslationEnabled
@@ -2308,7 +2308,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
             _ = CheckLanguageThenTranslateAsync(_playlistVm.CurrentItem?.ActiveSubtitleTrack?.Track, ForceDisableContinuousTranslation);
             AddNotification("Traduction continue activée — les sous-titres sont traduits automatiquement.", NotificationType.Success, TimeSpan.FromSeconds(3));
         }
-        getSubtitle(true);
+        UpdateSubtitleDisplay(true);
     }
 
     public bool IsDoubleSubtitleEnabled
@@ -2340,7 +2340,7 @@ public class MainWindowViewModel : ViewModelBase, IDisposable
             _ = CheckLanguageThenTranslateAsync(_playlistVm.CurrentItem?.ActiveSubtitleTrack?.Track, ForceDisableDoubleSubtitle);
             AddNotification("Double sous-titrage activé — original et traduction affichés ensemble.", NotificationType.Success, TimeSpan.FromSeconds(3));
         }
-        getSubtitle(true);
+        UpdateSubtitleDisplay(true);
     }
 
     /// <summary>

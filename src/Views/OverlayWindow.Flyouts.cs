@@ -18,7 +18,7 @@ namespace NordaFen.Views
     public partial class OverlayWindow : Window, INotifyPropertyChanged
     {
         // ★各ボタンのFlyoutにハンドラを接続
-        private void GetDecorationFlyouts()
+        private void SubscribeToButtonFlyouts()
         {
             // Only buttons already in the visual tree are found, so this must run after the
             // template is applied; buttons created later get no handlers.

@@ -154,13 +154,13 @@ namespace NordaFen.Views
 
             var message = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap };
             message.Bind(TextBlock.TextProperty, new Binding("Message"));
-            message.Bind(TextBlock.ForegroundProperty, CreateKindBinding("NotificationForegroundConverter"));
+            message.Bind(TextBlock.ForegroundProperty, CreateTypeBinding("NotificationForegroundConverter"));
             section.Children.Add(message);
 
             var progress = CreateProgressRow();
-            // The progress row in a general message shows only when the converter maps Kind to
+            // The progress row in a general message shows only when the converter maps Type to
             // visible, so other kinds of message appear without a bar.
-            progress.Bind(Visual.IsVisibleProperty, CreateKindBinding("NotificationIsInfoConverter"));
+            progress.Bind(Visual.IsVisibleProperty, CreateTypeBinding("NotificationIsInfoConverter"));
             section.Children.Add(progress);
             return section;
         }
@@ -299,9 +299,9 @@ namespace NordaFen.Views
 
         /// <summary>
         /// The converter is looked up by key and cast with "as", so a missing or wrong-typed
-        /// resource yields a binding with no converter and the raw Kind value is used directly.
+        /// resource yields a binding with no converter and the raw Type value is used directly.
         /// </summary>
-        private Binding CreateKindBinding(string converterKey)
+        private Binding CreateTypeBinding(string converterKey)
         {
             return new Binding("Type") { Converter = this.FindResource(converterKey) as IValueConverter };
         }

@@ -54,7 +54,7 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
         };
 
         button.Classes.Add("word-btn");
-        // The class toggles with the window's DataContext.IsClickMode, found through the ancestor
+        // The class toggles with the window's DataContext.IsClickTranslationEnabled, found through the ancestor
         // Window rather than the word's own DataContext.
         button.BindClass("click-mode", new Binding("DataContext.IsClickTranslationEnabled")
         {

@@ -32,7 +32,7 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
     private const double VisibleOpacity = 1.0;
     private const double HiddenOpacity = 0.0;
 
-    private NordaFen.Views.OverlayWindow.OpenTooltip _openTooltip;
+    private OpenTooltip _openTooltip;
 
     /// <summary>Which translation tooltip is open, so a late translation result is not shown in a closed one.</summary>
     private enum OpenTooltip { None, Word, Phrase }
@@ -154,7 +154,7 @@ public partial class OverlayWindow : Window, INotifyPropertyChanged
         };
 
         // Subscribes to flyout events via their Trigger button
-        Dispatcher.UIThread.Post(GetDecorationFlyouts, DispatcherPriority.Loaded);
+        Dispatcher.UIThread.Post(SubscribeToButtonFlyouts, DispatcherPriority.Loaded);
     }
 
     private void OnAnyFlyoutOpened(object? sender, EventArgs e)
